@@ -36,7 +36,7 @@ namespace BiomassConstructor
             "VoidSurvivorMonsterMaster", "SeekerMonsterMaster", "ChefMonsterMaster", "FalseSonMonsterMaster"
         };
 
-        private static readonly string[] IgnoredCloneKeywords = {
+        private static string[] IgnoredCloneKeywords = {
             "VoidInfestor", "UrchinTurret", "AffixEarthHealer", "LynxTotem", "MinorConstructOnKill", "MinorConstructAttachable",
             "SquidTurret", "BeetleWard", "WispSoul", "Shopkeeper", "PotMobile", "ArtifactShell", "Geode", "HealerPod", "GummyClone", 
             "Solus", "SolusWing", "SolusHeart", "Alloyed", "RoboBallBoss", "SuperRoboBall", "FalseSon", "Meridian", "VoidRaid", 

@@ -1,0 +1,61 @@
+// Shared test fixture: one game folder and one loaded game per test process, set up as the host would.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RoR2;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BiomassConstructor.Tests
+{
+    public static class Game
+    {
+        public const string PluginCfg = "com.garterix.biomassconstructor.cfg";
+        public const string ExpansionCfg = "com.garterix.biomassconstructor.expansion.cfg";
+
+        private static readonly object Gate = new object();
+        private static bool started;
+
+        /// <summary>The temporary game folder (Paths.GameRootPath).</summary>
+        public static string Root { get; private set; }
+
+        public static string ConfigFile(string name) => Path.Combine(Root, "BepInEx", "config", name);
+
+        /// <summary>
+        /// Once per process: a fresh game folder with the built plugins folder copied in and the
+        /// main plug-in's config pre-written with an edited BiomassGainMultiplier; game content
+        /// registered, plug-ins loaded by the Chainloader, a language set and game load fired.
+        /// </summary>
+        public static void Start()
+        {
+            lock (Gate)
+            {
+                if (started) return;
+                started = true;
+
+                Root = Path.Combine(Path.GetTempPath(), "biomass-game-" + Guid.NewGuid().ToString("N"));
+                string plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
+                foreach (string file in Directory.GetFiles(plugins, "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(Root, "BepInEx", "plugins", Path.GetRelativePath(plugins, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(PluginCfg)));
+                File.WriteAllText(ConfigFile(PluginCfg), "[Balance]\n\n## edited by hand\nBiomassGainMultiplier = 2\n");
+                AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+                {
+                    try { Directory.Delete(Root, true); } catch { }
+                };
+
+                Paths.GameRootPath = Root;
+                GameContent.Register();
+                Chainloader.Start();
+                Language.HostSetCurrentLanguage("en");
+                RoR2Application.HostFireOnLoad();
+            }
+        }
+    }
+}
