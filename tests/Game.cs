@@ -4,6 +4,7 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +57,35 @@ namespace BiomassConstructor.Tests
                 Language.HostSetCurrentLanguage("en");
                 RoR2Application.HostFireOnLoad();
             }
+        }
+            /// <summary>
+        /// A fresh run for one test: the loaded game kept, the last run ended, every scene object
+        /// and record cleared, then a run and a stage started with a player Engineer at the origin
+        /// whose special is the pylon.
+        /// </summary>
+        public static CharacterMaster NewRun(string sceneName = "golemplains")
+        {
+            Start();
+            if (Run.instance != null) Run.HostEndRun();
+            UnityEngine.Host.DestroyAllSceneObjects();
+            UnityEngine.Host.Exceptions.Clear();
+            Chat.HostMessages.Clear();
+            Util.HostSoundsPlayed.Clear();
+            EffectManager.HostSpawnedEffects.Clear();
+            Time.timeScale = 1f;
+            Run.HostStartRun();
+            Stage.HostStartStage(sceneName);
+            CharacterMaster player = PlayerCharacterMasterController.HostSpawnPlayer("EngiBody", Vector3.zero, "ConstructorPylon");
+            UnityEngine.Host.Step();
+            return player;
+        }
+
+        /// <summary>The player uses the special, as the game does on the key press; returns the pylon's controller.</summary>
+        public static ConstructorPylonController PlacePylon(CharacterMaster player)
+        {
+            Assert.True(player.GetBody().skillLocator.special.ExecuteIfReady());
+            UnityEngine.Host.Run(0.1f);
+            return PlaceConstructorPylonState.ActivePylonMaster.GetBody().GetComponent<ConstructorPylonController>();
         }
     }
 }
