@@ -348,6 +348,8 @@ namespace BiomassConstructor
                 try
                 {
                     ConstructorPylonController.StripForbiddenItemsFromInventory(self);
+                    // The pylon keeps its own microbots at Fortress rank 5, as the main plug-in's strip does.
+                    if (self.GetComponent<BiomassSummonMarker>().isMainPylon) ConstructorPylonController.EnsurePylonExclusiveMicrobots(self);
                 }
                 finally
                 {
