@@ -87,5 +87,14 @@ namespace BiomassConstructor.Tests
             UnityEngine.Host.Run(0.1f);
             return PlaceConstructorPylonState.ActivePylonMaster.GetBody().GetComponent<ConstructorPylonController>();
         }
+
+        /// <summary>The host spawns a monster of the named master (team Monster, no owner) with its body at the position.</summary>
+        public static CharacterMaster SpawnMonster(string masterName, Vector3 position)
+        {
+            GameObject prefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex(masterName));
+            CharacterMaster master = new MasterSummon { masterPrefab = prefab, position = position, teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true }.Perform();
+            Assert.NotNull(master);
+            return master;
+        }
     }
 }
