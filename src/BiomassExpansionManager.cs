@@ -348,6 +348,8 @@ namespace BiomassConstructor
                 try
                 {
                     ConstructorPylonController.StripForbiddenItemsFromInventory(self);
+                    // The pylon's own microbots are on the forbidden list too, so they are re-granted.
+                    if (self.GetComponent<BiomassSummonMarker>().isMainPylon) ConstructorPylonController.EnsurePylonExclusiveMicrobots(self);
                 }
                 finally
                 {

@@ -1,0 +1,70 @@
+// J8: the pylon clones the nearest clonable enemy every interval (the first after about 3 s) up to capacity.
+using System.Linq;
+using RoR2;
+using RoR2.CharacterAI;
+using UnityEngine;
+using Xunit;
+
+namespace BiomassConstructor.Tests
+{
+    public class J08_CloneFabrication
+    {
+        [Fact]
+        public void ClonesNearestEnemyUpToCapacity()
+        {
+            CharacterMaster player = Game.NewRun();
+            player.inventory.GiveItem(ItemCatalog.FindItemIndex("Syringe"), 2);
+            ConstructorPylonController pylon = Game.PlacePylon(player);
+            CharacterMaster lemurian = Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 15f));
+            Game.SpawnMonster("GolemMaster", new Vector3(0f, 0f, 30f));
+
+            UnityEngine.Host.Run(2.8f);
+            Assert.Empty(ConstructorPylonController.ActiveClones);
+            UnityEngine.Host.Run(1.5f);
+            CharacterMaster clone = Assert.Single(ConstructorPylonController.ActiveClones);
+            Assert.Equal(MasterCatalog.FindMasterIndex("LemurianMaster"), ConstructorPylonController.LastValidMasterIndex);
+            Assert.StartsWith("LemurianMaster", clone.name);
+
+            CharacterBody body = clone.GetBody();
+            Assert.Equal(TeamIndex.Player, clone.teamIndex);
+            Assert.Same(pylon.GetComponent<CharacterBody>().master, clone.minionOwnership.ownerMaster);
+            Assert.Equal(2, clone.inventory.GetItemCount(ItemCatalog.FindItemIndex("Syringe")));
+            Assert.True(body.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            Assert.Equal(80f * 0.72f, body.baseMaxHealth, 3);
+            Assert.Equal(12f * 0.72f, body.baseDamage, 3);
+            Assert.Contains(clone.GetComponents<AISkillDriver>(), d => d.customName == "BiomassCloneEscortPlayer" && d.minDistance == 12f);
+            BaseAI ai = clone.GetComponent<BaseAI>();
+            Assert.Same(lemurian.GetBody().gameObject, ai.currentEnemy.gameObject);
+            Assert.Same(player.GetBody().gameObject, ai.leader.gameObject);
+            Assert.True(Vector3.Distance(body.transform.position, pylon.transform.position) < 5f);
+
+            // Capacity 2 at level 1, one every 9.5 s.
+            UnityEngine.Host.Run(25f);
+            Assert.Equal(2, ConstructorPylonController.ActiveClones.Count);
+            Assert.Empty(UnityEngine.Host.Exceptions);
+        }
+
+        [Fact]
+        public void WhichEnemiesSetTheType()
+        {
+            CharacterMaster player = Game.NewRun();
+            Game.PlacePylon(player);
+            Game.SpawnMonster("TitanMaster", new Vector3(0f, 0f, 15f));
+            Game.SpawnMonster("Turret1Master", new Vector3(0f, 0f, 10f));
+            UnityEngine.Host.Run(4.5f);
+
+            // A champion and a stationary turret are targets but never the type: the clone falls back to a golem.
+            CharacterMaster clone = Assert.Single(ConstructorPylonController.ActiveClones);
+            Assert.StartsWith("GolemMaster", clone.name);
+            Assert.Equal(MasterCatalog.MasterIndex.none, ConstructorPylonController.LastValidMasterIndex);
+
+            // The nearest clonable enemy lies past 60 m from the pylon: the one nearest the owner is used.
+            player.GetBody().transform.position = new Vector3(100f, 0f, 0f);
+            Game.SpawnMonster("GolemMaster", new Vector3(0f, 0f, -62f));
+            Game.SpawnMonster("LemurianMaster", new Vector3(105f, 0f, 0f));
+            UnityEngine.Host.Run(1.1f);
+            Assert.Equal(MasterCatalog.FindMasterIndex("LemurianMaster"), ConstructorPylonController.LastValidMasterIndex);
+            Assert.Empty(UnityEngine.Host.Exceptions);
+        }
+    }
+}
