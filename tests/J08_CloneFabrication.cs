@@ -15,8 +15,9 @@ namespace BiomassConstructor.Tests
             CharacterMaster player = Game.NewRun();
             player.inventory.GiveItem(ItemCatalog.FindItemIndex("Syringe"), 2);
             ConstructorPylonController pylon = Game.PlacePylon(player);
-            CharacterMaster lemurian = Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 15f));
-            Game.SpawnMonster("GolemMaster", new Vector3(0f, 0f, 30f));
+            // The pylon stands at z = 3.8: the lemurian is nearer to it, the golem nearer to the owner.
+            CharacterMaster lemurian = Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 12f));
+            Game.SpawnMonster("GolemMaster", new Vector3(0f, 0f, -10f));
 
             UnityEngine.Host.Run(2.8f);
             Assert.Empty(ConstructorPylonController.ActiveClones);
