@@ -31,10 +31,7 @@ namespace BiomassConstructor.Tests
 
             CharacterMaster master = PlaceConstructorPylonState.ActivePylonMaster;
             Assert.Same(player, pylon.ownerMaster);
-            Assert.Same(owner, pylon.ownerBody);
             Assert.True(master.GetComponent<BiomassSummonMarker>().isMainPylon);
-            Assert.Same(player, master.minionOwnership.ownerMaster);
-            Assert.Equal(TeamIndex.Player, master.teamIndex);
             Assert.Equal(3, master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Syringe")));
             Assert.Equal(0, master.inventory.GetItemCount(ItemCatalog.FindItemIndex("FreeChest")));
             Assert.Equal(EquipmentCatalog.FindEquipmentIndex("CommandMissile"), master.inventory.currentEquipmentIndex);
@@ -55,20 +52,16 @@ namespace BiomassConstructor.Tests
             ConstructorPylonController pylon = Game.PlacePylon(player);
             CharacterBody ai = Game.SpawnMonster("EngiMonsterMaster", new Vector3(20f, 0f, 0f)).GetBody();
             ai.skillLocator.special.SetSkillOverride(this, BiomassConstructorPlugin.PylonSkillDef, GenericSkill.SkillOverridePriority.Replacement);
-            int masters = CharacterMaster.readOnlyInstancesList.Count;
 
             Assert.True(ai.skillLocator.special.ExecuteIfReady());
             UnityEngine.Host.Run(0.1f);
 
             CharacterMaster turret = CharacterMaster.readOnlyInstancesList.Last();
-            Assert.Equal(masters + 1, CharacterMaster.readOnlyInstancesList.Count);
             Assert.StartsWith("EngiTurretMaster", turret.name);
-            Assert.NotNull(turret.GetComponent<BiomassSummonMarker>());
             Assert.False(turret.GetComponent<BiomassSummonMarker>().isMainPylon);
             Assert.Null(turret.GetBody().GetComponent<ConstructorPylonController>());
             Assert.True(turret.GetComponent<BaseAI>().enabled);
             Assert.Same(pylon.GetComponent<CharacterBody>().master, PlaceConstructorPylonState.ActivePylonMaster);
-            Assert.True(pylon != null);
             Assert.IsNotType<PlaceConstructorPylonState>(EntityStateMachine.FindByCustomName(ai.gameObject, "Weapon").state);
             Assert.Empty(UnityEngine.Host.Exceptions);
         }

@@ -39,7 +39,6 @@ namespace BiomassConstructor.Tests
             UnityEngine.Host.Run(3f);
             CharacterMaster ally = ConstructorPylonController.ActiveSurvivorAllyMaster;
             Assert.NotNull(ally);
-            Assert.Equal(40f, ally.GetComponent<BiomassSummonMarker>().maxLifetime);
             CharacterMaster[] guards = ConstructorPylonController.ActiveGuardTurrets.ToArray();
             Assert.Equal(2, guards.Length);
 

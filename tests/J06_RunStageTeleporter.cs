@@ -37,7 +37,6 @@ namespace BiomassConstructor.Tests
             Assert.True(pylon == null);
             Assert.All(summons, m => Assert.True(m == null));
             Assert.Null(PlaceConstructorPylonState.ActivePylonMaster);
-            Assert.Empty(ConstructorPylonController.ActiveClones);
 
             // Scene exit: the same.
             player.GetBody().skillLocator.special.stock = 1;

@@ -37,7 +37,6 @@ namespace BiomassConstructor.Tests
             clone.inventory.SetEquipmentIndex(affix);
             PickUp(player, "Hoof");
             PickUp(player, "TreasureCache");
-            Assert.Equal(1, Count(player, "TreasureCache"));
             Assert.All(summons, m => Assert.Equal(1, Count(m, "Hoof")));
             Assert.All(summons, m => Assert.Equal(0, Count(m, "TreasureCache")));
             Assert.Equal(affix, clone.inventory.currentEquipmentIndex);

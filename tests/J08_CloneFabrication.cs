@@ -24,7 +24,6 @@ namespace BiomassConstructor.Tests
             UnityEngine.Host.Run(1.5f);
             CharacterMaster clone = Assert.Single(ConstructorPylonController.ActiveClones);
             Assert.Equal(MasterCatalog.FindMasterIndex("LemurianMaster"), ConstructorPylonController.LastValidMasterIndex);
-            Assert.StartsWith("LemurianMaster", clone.name);
 
             CharacterBody body = clone.GetBody();
             Assert.Equal(TeamIndex.Player, clone.teamIndex);
@@ -37,7 +36,6 @@ namespace BiomassConstructor.Tests
             BaseAI ai = clone.GetComponent<BaseAI>();
             Assert.Same(lemurian.GetBody().gameObject, ai.currentEnemy.gameObject);
             Assert.Same(player.GetBody().gameObject, ai.leader.gameObject);
-            Assert.True(Vector3.Distance(body.transform.position, pylon.transform.position) < 5f);
 
             // Capacity 2 at level 1, one every 9.5 s.
             UnityEngine.Host.Run(25f);

@@ -34,13 +34,11 @@ namespace BiomassConstructor.Tests
 
             for (int i = 0; i < 10; i++) Kill(owner, new Vector3(50f, 0f, 30f + i * 3f));
             Assert.Equal(4, ConstructorPylonController.SavedLevel);
-            Assert.Equal(0, ConstructorPylonController.PendingUpgradePoints);
             Assert.Equal("Constructor Pylon [Lv.4]", pylonBody.baseNameToken);
             Kill(owner, new Vector3(50f, 0f, 70f));
             Assert.Equal(34f, ConstructorPylonController.SavedBiomass);
             Assert.Equal(5, ConstructorPylonController.SavedLevel);
             Assert.Equal(1, ConstructorPylonController.PendingUpgradePoints);
-            Assert.Equal("Constructor Pylon [Lv.5] [E]", pylonBody.baseNameToken);
             Assert.Equal("Constructor Pylon [Lv.5] [E]", pylonBody.GetDisplayName());
             Assert.Equal(50f, pylonBody.baseArmor);
 

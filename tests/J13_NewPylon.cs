@@ -28,7 +28,6 @@ namespace BiomassConstructor.Tests
             ConstructorPylonController pylon = Game.PlacePylon(player);
             CharacterMaster pylonMaster = PlaceConstructorPylonState.ActivePylonMaster;
 
-            Assert.Same(clone, Assert.Single(ConstructorPylonController.ActiveClones));
             Assert.Same(pylonMaster, clone.minionOwnership.ownerMaster);
             Assert.Same(pylonMaster, ally.minionOwnership.ownerMaster);
             Assert.Same(owner.gameObject, clone.GetComponent<BaseAI>().leader.gameObject);

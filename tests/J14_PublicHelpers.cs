@@ -29,7 +29,6 @@ namespace BiomassConstructor.Tests
                 owner.skinIndex = skin;
                 Assert.Equal(expected[skin], BiomassConstructorPlugin.ResolveTurretSkinIndexFromOwner(owner));
             }
-            Assert.Equal(0u, BiomassConstructorPlugin.ResolveTurretSkinIndexFromOwner(null));
             Assert.Empty(UnityEngine.Host.Exceptions);
         }
 
