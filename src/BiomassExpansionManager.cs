@@ -348,7 +348,7 @@ namespace BiomassConstructor
                 try
                 {
                     ConstructorPylonController.StripForbiddenItemsFromInventory(self);
-                    // The pylon keeps its own microbots at Fortress rank 5, as the main plug-in's strip does.
+                    // The pylon's own microbots are on the forbidden list too, so they are re-granted.
                     if (self.GetComponent<BiomassSummonMarker>().isMainPylon) ConstructorPylonController.EnsurePylonExclusiveMicrobots(self);
                 }
                 finally
