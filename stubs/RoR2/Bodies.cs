@@ -391,10 +391,16 @@ namespace RoR2
             Die(damageInfo);
         }
 
+        /// <summary>The death event, then the killer's team gets experience (one point per 10 max health of the victim), then the master hears of it.</summary>
         private void Die(DamageInfo damageInfo)
         {
             CharacterBody b = body;
-            GlobalEventManager.RaiseCharacterDeath(new DamageReport(damageInfo, this));
+            var report = new DamageReport(damageInfo, this);
+            GlobalEventManager.RaiseCharacterDeath(report);
+            if (TeamManager.instance != null && report.attackerTeamIndex != TeamIndex.None)
+            {
+                TeamManager.instance.GiveTeamExperience(report.attackerTeamIndex, (ulong)Mathf.Max(1f, Mathf.Round(fullHealth / 10f)));
+            }
             if (b != null && b.master != null) b.master.OnBodyDeath(b);
 
             CharacterDeathBehavior deathBehavior = GetComponent<CharacterDeathBehavior>();

@@ -1,5 +1,6 @@
 // Stand-in for the game (RoR2): interactables, interactors, pickups and highlights. Written from the plug-ins' calls; not the game's code.
 using System;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -51,6 +52,16 @@ namespace RoR2
     public class GenericPickupController : MonoBehaviour
     {
         public ItemIndex itemIndex = ItemIndex.None;
+
+        /// <summary>A living body touching the pickup (its position within the body's radius + 0.5 m) tries to take it.</summary>
+        private void FixedUpdate()
+        {
+            foreach (CharacterBody body in CharacterBody.readOnlyInstancesList.ToArray())
+            {
+                if (itemIndex == ItemIndex.None) return;
+                if (body != null && body.healthComponent != null && body.healthComponent.alive && Vector3.Distance(body.corePosition, transform.position) <= body.radius + 0.5f) AttemptGrant(body);
+            }
+        }
 
         public void AttemptGrant(CharacterBody body)
         {

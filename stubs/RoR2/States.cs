@@ -89,9 +89,11 @@ namespace EntityStates.Engi.EngiBubbleShield
             global::On.EntityStates.Engi.EngiBubbleShield.Deployed.CallOnExit(self => self.OnExitBody(), this);
         }
 
+        /// <summary>The shield's visual (its child "ActiveVisual") is switched off as the deployed state ends.</summary>
         private void OnExitBody()
         {
             base.OnExit();
+            outer.transform.Find("ActiveVisual").gameObject.SetActive(false);
         }
     }
 }
