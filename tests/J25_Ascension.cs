@@ -41,6 +41,8 @@ namespace BiomassConstructor.Tests
             UnityEngine.Host.Run(3f);
             Assert.Empty(BiomassExpansionManager.ActiveDataCenters);
             Assert.Empty(BiomassExpansionManager.ActiveSignalTowers);
+            Assert.Empty(Object.FindObjectsOfType<BiomassDataCenterController>());
+            Assert.Empty(Object.FindObjectsOfType<BiomassSignalTowerController>());
             Assert.DoesNotContain(Chat.HostMessages, m => m.Contains("[Biomass Network]"));
             Assert.True(BiomassExpansionManager.StageQuotaCompleted);
             Assert.Empty(UnityEngine.Host.Exceptions);

@@ -83,6 +83,7 @@ namespace RoR2
             if (instance != null) HostEndRun();
             NetworkServer.active = true;
             var runObject = new GameObject("Run");
+            DontDestroyOnLoad(runObject);
             Run run = runObject.AddComponent<Run>();
             runObject.AddComponent<TeamManager>();
             instance = run;
@@ -145,7 +146,8 @@ namespace RoR2
             if (instance != null)
             {
                 Run.instance.stageClearCount++;
-                DestroyImmediate(instance.gameObject);
+                // A scene load: all goes but what is kept across scenes (the run) and the player team's characters.
+                UnityEngine.Host.LoadScene(go => go.GetComponent<CharacterMaster>()?.teamIndex == TeamIndex.Player || go.GetComponent<CharacterBody>()?.teamComponent?.teamIndex == TeamIndex.Player);
                 instance = null;
             }
 

@@ -109,12 +109,15 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every live scene object at once (a fresh scene for a new test).</summary>
-        public static void DestroyAllSceneObjects()
+        /// <summary>Destroys every live scene object not kept by DontDestroyOnLoad at once (a fresh scene for a new test).</summary>
+        public static void DestroyAllSceneObjects() => LoadScene(null);
+
+        /// <summary>A scene load: destroys every live root object but those kept by DontDestroyOnLoad or by <paramref name="keep"/>.</summary>
+        public static void LoadScene(Func<GameObject, bool> keep)
         {
             foreach (GameObject go in objects.ToArray())
             {
-                if (!go.isPrefab && !go.isDestroyed && go.transform.parent == null && !go.keepAcrossScenes) DestroyNow(go);
+                if (!go.isPrefab && !go.isDestroyed && go.transform.parent == null && !go.keepAcrossScenes && (keep == null || !keep(go))) DestroyNow(go);
             }
             destroyQueue.Clear();
             guiQueue.Clear();
