@@ -13,12 +13,7 @@ namespace BiomassConstructor.Tests
         {
             CharacterMaster player = Game.NewRun();
             ConstructorPylonController pylon = Game.PlacePylon(player);
-            new MasterSummon
-            {
-                masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex("LemurianMaster")),
-                position = new Vector3(20f, 0f, 0f),
-                teamIndexOverride = TeamIndex.Monster
-            }.Perform();
+            Game.SpawnMonster("LemurianMaster", new Vector3(20f, 0f, 0f));
             pylon.AddBiomass(20f); // level 3, 25 needed for the next
             Host.Run(4f); // the first clone after about 3 s
 

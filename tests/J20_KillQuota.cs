@@ -10,12 +10,7 @@ namespace BiomassConstructor.Tests
         /// <summary>Summons a monster 10 m away and kills it by the killer's hit; an elite one carries an elite affix.</summary>
         private static void Kill(string masterName, CharacterBody killer, bool elite = false)
         {
-            CharacterBody victim = new MasterSummon
-            {
-                masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex(masterName)),
-                position = new Vector3(10f, 0f, 0f),
-                teamIndexOverride = TeamIndex.Monster
-            }.Perform().GetBody();
+            CharacterBody victim = Game.SpawnMonster(masterName, new Vector3(10f, 0f, 0f)).GetBody();
             if (elite) victim.AddBuff(BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex("AffixRed")));
             victim.healthComponent.TakeDamage(new DamageInfo { attacker = killer.gameObject, damage = 1e6f });
         }
@@ -55,7 +50,7 @@ namespace BiomassConstructor.Tests
             // An elite champion counts as an elite; a monster's kill counts nothing.
             Kill("TitanMaster", player, elite: true);
             Assert.Equal(3, BiomassExpansionManager.StageKillProgress);
-            var golem = new MasterSummon { masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex("GolemMaster")), teamIndexOverride = TeamIndex.Monster }.Perform();
+            var golem = Game.SpawnMonster("GolemMaster", Vector3.zero);
             Kill("LemurianMaster", golem.GetBody());
             // Nothing during a rebellion or once ascended.
             BiomassExpansionManager.RebellionActiveThisStage = true;

@@ -19,7 +19,7 @@ namespace BiomassConstructor.Tests
             }.Perform();
         }
 
-        private static void PressG()
+        internal static void PressG()
         {
             UnityEngine.Host.Run(0.4f); // past the keys' 0.35 s cooldown
             UnityEngine.Host.KeyDown(KeyCode.G);

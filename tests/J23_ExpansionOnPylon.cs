@@ -17,9 +17,7 @@ namespace BiomassConstructor.Tests
             for (int i = 0; i < 3; i++)
             {
                 J22_DroneAssimilation.BuyDrone(player, "MegaDroneMaster", new Vector3(3f, 0f, 3f));
-                UnityEngine.Host.Run(0.4f);
-                UnityEngine.Host.KeyDown(KeyCode.G);
-                UnityEngine.Host.Step();
+                J22_DroneAssimilation.PressG();
             }
             Assert.Equal(9, BiomassExpansionManager.AssimilatedDroneCount);
             Assert.Equal(12, ConstructorPylonController.SavedLevel);
@@ -28,7 +26,7 @@ namespace BiomassConstructor.Tests
             Assert.Contains("AI Singularity: <color=#FF766B>75%</color>", screen);
 
             // An enemy to copy: clones come up to the base capacity, then three more past it.
-            new MasterSummon { masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex("LemurianMaster")), position = new Vector3(0f, 0f, 40f), teamIndexOverride = TeamIndex.Monster }.Perform();
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 40f));
             UnityEngine.Host.Run(20f);
             Assert.Equal(4, ConstructorPylonController.ActiveClones.Count);
             UnityEngine.Host.Run(30f);

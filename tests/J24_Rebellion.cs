@@ -16,9 +16,7 @@ namespace BiomassConstructor.Tests
             for (int i = 0; i < 4; i++)
             {
                 J22_DroneAssimilation.BuyDrone(player, "MegaDroneMaster", new Vector3(3f, 0f, 3f));
-                UnityEngine.Host.Run(0.4f);
-                UnityEngine.Host.KeyDown(KeyCode.G);
-                UnityEngine.Host.Step();
+                J22_DroneAssimilation.PressG();
             }
             Assert.Equal(100f, BiomassExpansionManager.SingularityProgress);
             Assert.Contains("[V] OVERCLOCK AI SINGULARITY", UnityEngine.Host.ScreenText());

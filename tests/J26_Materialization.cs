@@ -22,7 +22,7 @@ namespace BiomassConstructor.Tests
         {
             CharacterMaster player = Game.NewRun();
             Game.PlacePylon(player);
-            new MasterSummon { masterPrefab = MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex("LemurianMaster")), position = new Vector3(0f, 0f, 40f), teamIndexOverride = TeamIndex.Monster }.Perform();
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 40f));
 
             CharacterMaster clone = NextClone();
             CharacterBody body = clone.GetBody();
