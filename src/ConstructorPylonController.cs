@@ -1763,6 +1763,7 @@ namespace BiomassConstructor
             // example, level 10 with rank 5 gives 100 + 300 + 120 = 520.
             float bonusArmor = (PathB_FortressRank * 60f) + (PathB_FortressRank >= 5 ? 120f : 0f);
             pylonBody.baseArmor = (SavedLevel * 10f) + bonusArmor;
+            pylonBody.MarkAllStatsDirty();
 
             if (pylonBody.master != null && pylonBody.master.inventory != null)
             {

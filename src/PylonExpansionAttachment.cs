@@ -483,7 +483,7 @@ namespace BiomassConstructor
             // also act on it.
             if (e != null && e.type == EventType.KeyDown && Time.unscaledTime - lastActionTime >= 0.35f)
             {
-                if (e.keyCode == KeyCode.G)
+                if (e.keyCode == KeyCode.G && !BiomassExpansionManager.IsAscendedPylon)
                 {
                     lastActionTime = Time.unscaledTime;
                     TryAssimilateNearestOwnedDrone();

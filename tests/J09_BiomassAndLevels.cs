@@ -40,7 +40,8 @@ namespace BiomassConstructor.Tests
             Assert.Equal(5, ConstructorPylonController.SavedLevel);
             Assert.Equal(1, ConstructorPylonController.PendingUpgradePoints);
             Assert.Equal("Constructor Pylon [Lv.5] [E]", pylonBody.GetDisplayName());
-            Assert.Equal(50f, pylonBody.baseArmor);
+            UnityEngine.Host.Step();
+            Assert.Equal(50f, pylonBody.armor);
 
             // A zero multiplier is floored at 0.1.
             BiomassConstructorPlugin.CfgBiomassGainMultiplier.Value = 0f;

@@ -1,4 +1,4 @@
-// J12: the legless hover rig, the light following the leading path, the ward indicator and hidden item displays.
+// J12: the legless hover rig, the light following the leading path, the ward indicator, hidden item displays and guard turrets in the pylon's material.
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -36,6 +36,12 @@ namespace BiomassConstructor.Tests
             Assert.True(pylon.transform.Find("PylonBioLight").GetComponent<Light>().color == green);
             Assert.Equal(18f, pylon.transform.Find("NativeMushroomWardIndicator").lossyScale.x, 3);
             Assert.False(display.activeSelf);
+
+            // Guard turrets (Fortress 2) wear the pylon's material.
+            ConstructorPylonController.PendingUpgradePoints = 2;
+            foreach (KeyCode k in new[] { KeyCode.E, KeyCode.Alpha2, KeyCode.Alpha2 }) { Host.KeyDown(k); Host.Step(); }
+            Material pylonMaterial = model.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial;
+            Assert.All(ConstructorPylonController.ActiveGuardTurrets, g => Assert.Same(pylonMaterial, g.GetBody().modelLocator.modelTransform.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterial));
             Assert.Empty(Host.Exceptions);
         }
     }

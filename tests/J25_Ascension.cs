@@ -28,9 +28,9 @@ namespace BiomassConstructor.Tests
             Game.PlacePylon(player);
             UnityEngine.Host.Run(0.1f);
             Assert.Contains("ASCENDED SINGULARITY ACTIVE", UnityEngine.Host.ScreenText());
-            UnityEngine.Host.KeyDown(KeyCode.G);
-            UnityEngine.Host.Step();
-            Assert.Contains(Chat.HostMessages, m => m.Contains("already achieved Ascended Singularity"));
+            // G is ignored once ascended: no salvage, no message.
+            J22_DroneAssimilation.PressG();
+            Assert.DoesNotContain(Chat.HostMessages, m => m.Contains("[Biomass Assimilator]"));
             UnityEngine.Host.Run(4f);
             CharacterBody clone = Assert.Single(ConstructorPylonController.ActiveClones).GetBody();
             Assert.Equal(CharacterBody.BodyFlags.ImmuneToVoidDeath, clone.bodyFlags & CharacterBody.BodyFlags.ImmuneToVoidDeath);

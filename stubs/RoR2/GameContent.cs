@@ -33,6 +33,7 @@ namespace RoR2
             public Locomotion locomotion = Locomotion.Walker;
             public bool champion;
             public bool survivor;
+            public bool skinned;
             public PrimitiveType shape = PrimitiveType.Capsule;
             public Vector3 modelScale = Vector3.one;
             public SkillFamily[] families = new SkillFamily[4];
@@ -345,7 +346,7 @@ namespace RoR2
             Monster("Drone1Master", new BodySpec { bodyName = "Drone1Body", nameToken = "DRONE_GUNNER_BODY_NAME", displayName = "Gunner Drone", maxHealth = 150f, moveSpeed = 17f, locomotion = Locomotion.Flyer, shape = PrimitiveType.Sphere });
             Monster("MegaDroneMaster", new BodySpec { bodyName = "MegaDroneBody", nameToken = "DRONE_MEGA_BODY_NAME", displayName = "TC-280 Prototype", maxHealth = 900f, moveSpeed = 17f, radius = 2f, locomotion = Locomotion.Flyer, shape = PrimitiveType.Sphere, modelScale = Vector3.one * 2f });
             Monster("DroneBackupMaster", new BodySpec { bodyName = "BackupDroneBody", nameToken = "DRONE_BACKUP_BODY_NAME", displayName = "Strike Drone", maxHealth = 100f, moveSpeed = 17f, locomotion = Locomotion.Flyer, shape = PrimitiveType.Sphere });
-            Monster("Turret1Master", new BodySpec { bodyName = "Turret1Body", nameToken = "TURRET1_BODY_NAME", displayName = "Gunner Turret", maxHealth = 300f, moveSpeed = 0f, locomotion = Locomotion.Stationary, shape = PrimitiveType.Cube });
+            Monster("Turret1Master", new BodySpec { bodyName = "Turret1Body", nameToken = "TURRET1_BODY_NAME", displayName = "Gunner Turret", maxHealth = 300f, moveSpeed = 0f, locomotion = Locomotion.Stationary, shape = PrimitiveType.Cube, skinned = true });
 
             string[,] survivors =
             {
@@ -449,7 +450,7 @@ namespace RoR2
             string modelName = "mdl" + spec.bodyName.Substring(0, spec.bodyName.Length - 4);
             GameObject model = NewChild(modelBase.transform, modelName);
             model.AddComponent<CharacterModel>();
-            AddVisual(model.transform, modelName + "Mesh", spec.shape, NewMaterial("mat" + modelName.Substring(3), new Color(0.6f, 0.6f, 0.65f)), new Vector3(0f, spec.modelScale.y * 0.5f, 0f), spec.modelScale);
+            AddVisual(model.transform, modelName + "Mesh", spec.shape, NewMaterial("mat" + modelName.Substring(3), new Color(0.6f, 0.6f, 0.65f)), new Vector3(0f, spec.modelScale.y * 0.5f, 0f), spec.modelScale, spec.skinned);
             HurtBoxGroup group = model.AddComponent<HurtBoxGroup>();
             GameObject hurtBoxObject = NewChild(model.transform, "HurtBox");
             hurtBoxObject.transform.localPosition = new Vector3(0f, spec.modelScale.y * 0.5f, 0f);
@@ -543,14 +544,16 @@ namespace RoR2
             return child;
         }
 
-        /// <summary>A child with a primitive's mesh and the given material (no collider).</summary>
-        private static GameObject AddVisual(Transform parent, string name, PrimitiveType shape, Material material, Vector3 localPosition, Vector3 localScale)
+        /// <summary>A child with a primitive's mesh and the given material (no collider), on a skinned renderer when asked.</summary>
+        private static GameObject AddVisual(Transform parent, string name, PrimitiveType shape, Material material, Vector3 localPosition, Vector3 localScale, bool skinned = false)
         {
             GameObject visual = NewChild(parent, name);
             visual.transform.localPosition = localPosition;
             visual.transform.localScale = localScale;
             visual.AddComponent<MeshFilter>().sharedMesh = PrimitiveMesh(shape);
-            visual.AddComponent<MeshRenderer>().sharedMaterial = material;
+            Renderer renderer = skinned ? visual.AddComponent<SkinnedMeshRenderer>() : visual.AddComponent<MeshRenderer>();
+            if (skinned) ((SkinnedMeshRenderer)renderer).sharedMesh = PrimitiveMesh(shape);
+            renderer.sharedMaterial = material;
             return visual;
         }
 
