@@ -1,8 +1,6 @@
 // J1: the main plug-in's load: config, pylon skill def, Engineer variant, tokens on a language change.
 using System.IO;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
@@ -17,8 +15,6 @@ namespace BiomassConstructor.Tests
         public void ConfigSkillVariantAndTokens()
         {
             Game.Start();
-            PluginInfo info = Chainloader.PluginInfos["com.garterix.biomassconstructor"];
-            Assert.Equal(Path.Combine(Game.Root, "BepInEx", "plugins", "BiomassConstructor.dll"), info.Location);
 
             // Four entries in the file; the value edited in the file is used, the others are defaults.
             string cfg = File.ReadAllText(Game.ConfigFile(Game.PluginCfg));

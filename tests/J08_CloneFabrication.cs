@@ -48,11 +48,18 @@ namespace BiomassConstructor.Tests
         {
             CharacterMaster player = Game.NewRun();
             Game.PlacePylon(player);
-            Game.SpawnMonster("TitanMaster", new Vector3(0f, 0f, 15f));
-            Game.SpawnMonster("Turret1Master", new Vector3(0f, 0f, 10f));
+            // Five lemurians, each kept from being the type by one rule alone: champion, boss, over 1800 HP,
+            // stationary, ignored name.
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 9f)).GetBody().isChampion = true;
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 10f)).GetBody().isBoss = true;
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 11f)).GetBody().baseMaxHealth = 1900f;
+            CharacterBody still = Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 12f)).GetBody();
+            still.baseMoveSpeed = 0f;
+            Object.DestroyImmediate(still.characterMotor);
+            Game.SpawnMonster("LemurianMaster", new Vector3(0f, 0f, 13f)).name = "ShrineLemurianMaster";
             UnityEngine.Host.Run(4.5f);
 
-            // A champion and a stationary turret are targets but never the type: the clone falls back to a golem.
+            // They are targets but never the type: the clone falls back to a golem.
             CharacterMaster clone = Assert.Single(ConstructorPylonController.ActiveClones);
             Assert.StartsWith("GolemMaster", clone.name);
             Assert.Equal(MasterCatalog.MasterIndex.none, ConstructorPylonController.LastValidMasterIndex);

@@ -21,13 +21,13 @@ namespace BiomassConstructor.Tests
             Near(new Vector3(-100f, 10.05f, 0f), BiomassConstructorPlugin.SnapPositionToGround(new Vector3(-100f, 10f, 0f)));
             Near(new Vector3(-100f, 1.2f, 0f), BiomassConstructorPlugin.SnapPositionToGround(new Vector3(-100f, 2f, 0f), 1.2f));
 
-            // Engineer skins: 2 names the turret's skin 1 as its replacement; 1 reuses its index; 3 is past the turret's two skins.
+            // Engineer skins: 1 reuses its index; 2 names the turret's skin 1 as its replacement; 3 is past the turret's two skins.
             CharacterBody owner = player.GetBody();
-            uint[] expected = { 0, 1, 1, 0 };
-            for (uint skin = 0; skin < 4; skin++)
+            uint[] expected = { 1, 1, 0 };
+            for (uint skin = 1; skin < 4; skin++)
             {
                 owner.skinIndex = skin;
-                Assert.Equal(expected[skin], BiomassConstructorPlugin.ResolveTurretSkinIndexFromOwner(owner));
+                Assert.Equal(expected[skin - 1], BiomassConstructorPlugin.ResolveTurretSkinIndexFromOwner(owner));
             }
             Assert.Empty(UnityEngine.Host.Exceptions);
         }

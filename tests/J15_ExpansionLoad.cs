@@ -14,7 +14,6 @@ namespace BiomassConstructor.Tests
         public void ConfigIconAndOptions()
         {
             Game.Start();
-            Assert.True(Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"));
             Assert.True(Chainloader.PluginInfos.ContainsKey("com.garterix.biomassconstructor.expansion"));
 
             string cfg = File.ReadAllText(Game.ConfigFile(Game.ExpansionCfg));

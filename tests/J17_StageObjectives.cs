@@ -59,12 +59,15 @@ namespace BiomassConstructor.Tests
         [Fact]
         public void SpecialScenesGetNone()
         {
-            Game.NewRun("bazaar");
-            UnityEngine.Host.Run(3f);
-            Assert.Empty(BiomassExpansionManager.ActiveDataCenters);
-            Assert.Empty(BiomassExpansionManager.ActiveSignalTowers);
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<BiomassDataCenterController>());
-            Assert.Empty(UnityEngine.Host.Exceptions);
+            foreach (string scene in new[] { "bazaar", "arena", "goldshores", "mysteryspace" })
+            {
+                Game.NewRun(scene);
+                UnityEngine.Host.Run(3f);
+                Assert.Empty(BiomassExpansionManager.ActiveDataCenters);
+                Assert.Empty(BiomassExpansionManager.ActiveSignalTowers);
+                Assert.Empty(UnityEngine.Object.FindObjectsOfType<BiomassDataCenterController>());
+                Assert.Empty(UnityEngine.Host.Exceptions);
+            }
         }
     }
 }

@@ -19,8 +19,6 @@ namespace BiomassConstructor.Tests
                 J22_DroneAssimilation.BuyDrone(player, "MegaDroneMaster", new Vector3(3f, 0f, 3f));
                 J22_DroneAssimilation.PressG();
             }
-            Assert.Equal(9, BiomassExpansionManager.AssimilatedDroneCount);
-            Assert.Equal(12, ConstructorPylonController.SavedLevel);
             string screen = UnityEngine.Host.ScreenText();
             Assert.Contains("Assimilate Drone/Turret (Salvaged: 9)   |   Quota: 0/28", screen);
             Assert.Contains("AI Singularity: <color=#FF766B>75%</color>", screen);

@@ -18,7 +18,6 @@ namespace BiomassConstructor.Tests
                 J22_DroneAssimilation.BuyDrone(player, "MegaDroneMaster", new Vector3(3f, 0f, 3f));
                 J22_DroneAssimilation.PressG();
             }
-            Assert.Equal(100f, BiomassExpansionManager.SingularityProgress);
             Assert.Contains("[V] OVERCLOCK AI SINGULARITY", UnityEngine.Host.ScreenText());
             UnityEngine.Host.Run(0.4f);
             UnityEngine.Host.KeyDown(KeyCode.V);

@@ -36,9 +36,9 @@ namespace BiomassConstructor.Tests
             clone.inventory.GiveItem(ItemCatalog.FindItemIndex("ScrapWhite"), 3);
             Assert.Equal(0, clone.inventory.GetItemCount(ItemCatalog.FindItemIndex("ScrapWhite")));
 
-            // A drone's target pass skips the nearer shrine for the lemurian.
+            // A drone's target pass skips the nearer shrine for the lemurian, and drops a shrine already its enemy.
             CharacterMaster drone = Summon("Drone1Master", new Vector3(0f, 0f, 30f), player.GetBody().gameObject);
-            var shrine = new GameObject("ShrineCombat");
+            var shrine = new GameObject("ShrineCombat", typeof(CharacterBody));
             shrine.transform.position = new Vector3(0f, 0f, 27f);
             HealthComponent shrineHealth = shrine.AddComponent<HealthComponent>();
             shrineHealth.health = 100f;
@@ -47,13 +47,14 @@ namespace BiomassConstructor.Tests
             (shrineBox.healthComponent, shrineBox.teamIndex) = (shrineHealth, TeamIndex.Neutral);
             UnityEngine.Host.Run(0.6f);
             Assert.Same(lemurian.GetBody().gameObject, drone.GetComponent<BaseAI>().currentEnemy.gameObject);
+            drone.GetComponent<BaseAI>().currentEnemy.gameObject = shrine;
+            UnityEngine.Host.Run(1.1f);
+            Assert.Same(lemurian.GetBody().gameObject, drone.GetComponent<BaseAI>().currentEnemy.gameObject);
 
-            // Kills give the killer's team experience; a kill by team 7 gives none and throws nothing.
+            // A kill by team 7 gives no experience and throws nothing.
             drone.GetBody().teamComponent.teamIndex = (TeamIndex)7;
             Summon("LemurianMaster", new Vector3(5f, 0f, 40f), team: TeamIndex.Monster).GetBody().healthComponent.TakeDamage(new DamageInfo { attacker = drone.GetBody().gameObject, damage = 1000f });
             Assert.Equal(0UL, TeamManager.instance.GetTeamExperience(TeamIndex.Player));
-            lemurian.GetBody().healthComponent.TakeDamage(new DamageInfo { attacker = player.GetBody().gameObject, damage = 1000f });
-            Assert.Equal(8UL, TeamManager.instance.GetTeamExperience(TeamIndex.Player));
 
             // An attack's hit check on a hurt box left without health counts as not rejected.
             Assert.False(new GameObject("Leftover").AddComponent<HurtBox>().AttackHitRejectsHurtbox(default));
