@@ -62,7 +62,6 @@ namespace RoR2
         [Flags]
         public enum BodyFlags
         {
-            None = 0,
             ImmuneToVoidDeath = 1
         }
 
@@ -251,11 +250,6 @@ namespace RoR2
             if (store.counts[i] > 0 && !buffDef.canStack) return;
             store.counts[i]++;
             statsDirty = true;
-        }
-
-        public void RemoveBuff(BuffDef buffDef)
-        {
-            if (buffDef != null) RemoveBuff(buffDef.buffIndex);
         }
 
         private void RemoveBuff(BuffIndex buffIndex)

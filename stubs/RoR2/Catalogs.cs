@@ -205,12 +205,6 @@ namespace RoR2
             return EquipmentIndex.None;
         }
 
-        public static EquipmentDef GetEquipmentDef(EquipmentIndex equipmentIndex)
-        {
-            int i = (int)equipmentIndex;
-            return i >= 0 && i < equipmentDefs.Count ? equipmentDefs[i] : null;
-        }
-
         internal static EquipmentIndex Register(EquipmentDef equipmentDef)
         {
             EquipmentIndex existing = FindEquipmentIndex(equipmentDef.name);

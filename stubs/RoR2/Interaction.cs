@@ -80,7 +80,7 @@ namespace RoR2
     /// <summary>An outline setting; it only holds its values.</summary>
     public class Highlight : MonoBehaviour
     {
-        public enum HighlightColor { interactive, teleporter, pickup, unavailable }
+        public enum HighlightColor { interactive }
 
         public Renderer targetRenderer;
         public float strength = 1f;

@@ -16,11 +16,6 @@ namespace RoR2
 
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
 
-        public void AddTeam(TeamIndex teamIndex)
-        {
-            if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex);
-        }
-
         public void RemoveTeam(TeamIndex teamIndex)
         {
             if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex);

@@ -79,7 +79,7 @@ namespace RoR2.Skills
 
 namespace RoR2
 {
-    public enum SkillSlot { None = -1, Primary = 0, Secondary = 1, Utility = 2, Special = 3 }
+    public enum SkillSlot { None = -1, Primary = 0 }
 
     public class SkillLocator : MonoBehaviour
     {

@@ -18,8 +18,6 @@ namespace EntityStates
             type = stateType;
         }
 
-        public Type stateType => type;
-
         internal EntityState InstantiateState()
         {
             if (type == null || !typeof(EntityState).IsAssignableFrom(type)) return null;
@@ -192,9 +190,6 @@ namespace RoR2
     public static class EntityStateCatalog
     {
         private static readonly List<Type> stateTypes = new List<Type>();
-
-        /// <summary>The index of a registered state type, or -1.</summary>
-        public static int GetStateIndex(Type stateType) => stateTypes.IndexOf(stateType);
 
         internal static bool Register(Type stateType)
         {

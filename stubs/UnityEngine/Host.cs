@@ -21,7 +21,6 @@ namespace UnityEngine
         private static readonly List<GameObject> objects = new List<GameObject>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
-        private static readonly List<(MonoBehaviour mb, string method, float at)> scheduled = new List<(MonoBehaviour, string, float)>();
         private static readonly List<Event> guiQueue = new List<Event>();
         private static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
         private static float fixedAccumulator;
@@ -70,13 +69,6 @@ namespace UnityEngine
 
             foreach (MonoBehaviour mb in Snapshot()) if (Runs(mb)) Invoke(mb, "Update");
 
-            foreach ((MonoBehaviour mb, string method, float at) in scheduled.ToArray())
-            {
-                if (Time.time + 1e-6f < at) continue;
-                scheduled.Remove((mb, method, at));
-                if (Runs(mb)) Invoke(mb, method);
-            }
-
             foreach (MonoBehaviour mb in Snapshot())
             {
                 if (!Runs(mb)) continue;
@@ -94,7 +86,6 @@ namespace UnityEngine
         public static void KeyUp(KeyCode key) => guiQueue.Add(new Event { type = EventType.KeyUp, keyCode = key });
         /// <summary>Queues a mouse event at a GUI position (origin top-left).</summary>
         public static void MouseDown(Vector2 guiPosition) => guiQueue.Add(new Event { type = EventType.MouseDown, mousePosition = guiPosition });
-        public static void MouseUp(Vector2 guiPosition) => guiQueue.Add(new Event { type = EventType.MouseUp, mousePosition = guiPosition });
 
         /// <summary>Marks an object and its hierarchy as a prefab asset: no life cycle, not found by searches.</summary>
         public static void MarkPrefab(GameObject go)
@@ -220,7 +211,6 @@ namespace UnityEngine
                 }
                 mb.StopAllCoroutines();
                 behaviours.Remove(mb);
-                scheduled.RemoveAll(s => s.mb == mb);
             }
             c.isDestroyed = true;
             if (!withObject) c.gameObject.components.Remove(c);
@@ -273,9 +263,6 @@ namespace UnityEngine
             co.done = true;
             co.owner.coroutines.Remove(co);
         }
-
-        internal static void Schedule(MonoBehaviour mb, string method, float delay) => scheduled.Add((mb, method, Time.time + delay));
-        internal static void CancelScheduled(MonoBehaviour mb) => scheduled.RemoveAll(s => s.mb == mb);
 
         private static void RunGui()
         {
@@ -353,7 +340,5 @@ namespace UnityEngine
         public static float unscaledDeltaTime = 0.02f;
         public static float timeScale = 1f;
         public static int frameCount;
-        public static float fixedTime => time;
-        public static float realtimeSinceStartup => unscaledTime;
     }
 }

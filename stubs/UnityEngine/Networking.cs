@@ -23,26 +23,15 @@ namespace UnityEngine.Networking
 
         public static void Destroy(GameObject obj) => Object.Destroy(obj);
     }
-
-    public partial class NetworkBehaviour : MonoBehaviour
-    {
-        public bool isServer => NetworkServer.active;
-        public bool hasAuthority => NetworkServer.active;
-    }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public partial struct AsyncOperationHandle<TObject>
     {
         private readonly TObject result;
         internal AsyncOperationHandle(TObject result) { this.result = result; }
 
-        public TObject Result => result;
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public TObject WaitForCompletion() => result;
     }
 }

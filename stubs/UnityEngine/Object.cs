@@ -8,10 +8,9 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
     public enum Space { World = 0, Self = 1 }
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
@@ -22,9 +21,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public class DisallowMultipleComponent : Attribute { }
 
     public partial class Object
     {
@@ -45,8 +41,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => instanceId;
-
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.isDestroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -64,11 +58,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, null, null, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, null, null, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, position, rotation, null, false);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, position, rotation, parent, false);
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, null, null, false);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, position, rotation, null, false);
 
         /// <summary>Queues the object for removal at the end of the frame (or after t seconds).</summary>
         public static void Destroy(Object obj, float t = 0f)
@@ -88,8 +78,6 @@ namespace UnityEngine
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keepAcrossScenes = true;
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -114,8 +102,6 @@ namespace UnityEngine
         internal bool keepAcrossScenes;
         private bool activeSelfFlag = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -131,7 +117,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfFlag;
@@ -154,8 +139,6 @@ namespace UnityEngine
             bool now = activeInHierarchy;
             if (was != now) Host.OnHierarchyActiveChanged(this, now);
         }
-
-        public bool CompareTag(string t) => tag == t;
 
         internal void SetActiveRaw(bool value) { activeSelfFlag = value; }
 
@@ -191,18 +174,10 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && IsNull(o));
-        }
-
         public T[] GetComponents<T>() => components.Where(c => !IsNull(c) && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
         public static GameObject Find(string name)
         {
@@ -214,14 +189,6 @@ namespace UnityEngine
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Component c in components.ToArray())
-            {
-                if (c is MonoBehaviour mb) Host.Invoke(mb, methodName, value);
-            }
-        }
     }
 
     public partial class Component : Object
@@ -230,19 +197,13 @@ namespace UnityEngine
 
         public GameObject gameObject => attachedObject;
         public Transform transform => attachedObject?.transform;
-        public string tag { get => attachedObject.tag; set => attachedObject.tag = value; }
 
         public T GetComponent<T>() => attachedObject.GetComponent<T>();
-        public Component GetComponent(Type type) => attachedObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => attachedObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => attachedObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public bool CompareTag(string t) => attachedObject.tag == t;
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => attachedObject.SendMessage(methodName, value, options);
     }
 
     public partial class Behaviour : Component
@@ -270,9 +231,6 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public sealed partial class Coroutine : YieldInstruction
     {
@@ -303,23 +261,11 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines) c.done = true;
             coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) => Host.Schedule(this, methodName, time);
-        public void CancelInvoke() => Host.CancelScheduled(this);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object
@@ -332,16 +278,6 @@ namespace UnityEngine
             so.name = "";
             return so;
         }
-    }
-
-    public static partial class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
-        public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c = default, float duration = 0f) { }
     }
 
     /// <summary>Instantiate: copies a hierarchy with its components and re-points inner references.</summary>

@@ -5,8 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public partial struct LayerMask
     {
@@ -21,7 +20,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial class Collider : Component
@@ -29,7 +27,6 @@ namespace UnityEngine
         private bool enabledFlag = true;
         public bool enabled { get => enabledFlag; set => enabledFlag = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public partial class BoxCollider : Collider
@@ -38,18 +35,9 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-    }
+    public partial class SphereCollider : Collider { }
 
-    public partial class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-    }
+    public partial class CapsuleCollider : Collider { }
 
     public partial class MeshCollider : Collider
     {
@@ -59,20 +47,11 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public RigidbodyInterpolation interpolation { get; set; }
     }
 
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = ~4;
-        public const int AllLayers = ~0;
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, query);
 
         /// <summary>The nearest hit on an enabled box collider whose layer is in the mask (triggers skipped when asked).</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction query = QueryTriggerInteraction.UseGlobal)

@@ -7,23 +7,19 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum RenderTextureFormat { Default = 7 }
+    public enum RenderTextureReadWrite { Default, Linear }
+    public enum LightType { Point = 2 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Cone = 4 }
 
     public partial class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
 
         internal Color[] pixels = new Color[0];
 
@@ -47,8 +43,6 @@ namespace UnityEngine
     {
         public TextureFormat format { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat;
@@ -64,24 +58,13 @@ namespace UnityEngine
             pixels[y * width + x] = color;
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture.");
-            Array.Copy(colors, pixels, colors.Length);
-        }
-
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
 
         public bool Reinitialize(int w, int h)
         {
             Allocate(w, h);
             return true;
         }
-
-        public bool Resize(int w, int h) => Reinitialize(w, h);
 
         /// <summary>Copies pixels from the active render texture into this texture.</summary>
         public void ReadPixels(Rect source, int destX, int destY)
@@ -107,8 +90,6 @@ namespace UnityEngine
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new RenderTexture(width, height, depthBuffer);
 
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.isDestroyed = true; }
-
-        public void Release() { }
 
         internal void CopyFrom(Texture source)
         {
@@ -142,7 +123,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
     }
 
     public static partial class ImageConversion
@@ -210,26 +190,17 @@ namespace UnityEngine
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => properties.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
-        public void SetFloat(string name, float value) => properties[name] = value;
-        public float GetFloat(string name) => properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => properties[name] = (float)value;
-        public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? v as Texture : null;
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public partial struct CombineInstance
     {
         public Mesh mesh { get; set; }
         public Matrix4x4 transform { get; set; }
-        public int subMeshIndex { get; set; }
     }
 
     public sealed partial class Mesh : Object
@@ -245,7 +216,6 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector3[] normals { get; private set; } = new Vector3[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
 
         public void RecalculateBounds()
         {
@@ -282,7 +252,6 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public partial class Renderer : Component
@@ -298,8 +267,6 @@ namespace UnityEngine
         }
 
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public bool isVisible => enabledFlag && gameObject.activeInHierarchy;
 
         protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
 
@@ -334,10 +301,7 @@ namespace UnityEngine
 
     public partial class TrailRenderer : Renderer { }
     public partial class LineRenderer : Renderer { }
-    public partial class ParticleSystemRenderer : Renderer
-    {
-        public ParticleSystemRenderMode renderMode { get; set; }
-    }
+    public partial class ParticleSystemRenderer : Renderer { }
 
     public partial class Light : Behaviour
     {
@@ -345,13 +309,10 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float range { get; set; } = 10f;
         public float intensity { get; set; } = 1f;
-        public LightShadows shadows { get; set; }
     }
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-
         /// <summary>The first enabled camera in the scene, or null when none exists.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault();
     }
@@ -378,20 +339,12 @@ namespace UnityEngine
         internal float startLifetimeValue = 5f, startSpeedValue = 5f, startSizeValue = 1f, rateOverTimeValue = 10f, angleValue = 25f, radiusValue = 1f;
         internal Color startColorValue = Color.white;
         internal int maxParticlesValue = 1000;
-        internal bool loopValue = true;
-        internal bool emissionEnabled = true;
         internal ParticleSystemSimulationSpace simulationSpaceValue;
         internal ParticleSystemShapeType shapeTypeValue = ParticleSystemShapeType.Cone;
-
-        public bool isPlaying { get; private set; } = true;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
-
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
-        public void Clear() { }
 
         public partial struct MainModule
         {
@@ -403,14 +356,12 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => ps.startColorValue; set => ps.startColorValue = value.color; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpaceValue; set => ps.simulationSpaceValue = value; }
             public int maxParticles { get => ps.maxParticlesValue; set => ps.maxParticlesValue = value; }
-            public bool loop { get => ps.loopValue; set => ps.loopValue = value; }
         }
 
         public partial struct EmissionModule
         {
             private readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTimeValue; set => ps.rateOverTimeValue = value.constant; }
         }
 

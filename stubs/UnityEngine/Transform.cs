@@ -36,30 +36,13 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
             set => rotation = Quaternion.LookRotation(value);
         }
 
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
-
         public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -67,12 +50,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x != 0f ? local.x / s.x : 0f, s.y != 0f ? local.y / s.y : 0f, s.z != 0f ? local.z / s.z : 0f);
         }
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -127,9 +104,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetAsLastSibling() { }
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
             Quaternion q = Quaternion.Euler(eulers);
@@ -137,18 +111,12 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
 
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             Quaternion q = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.Self) localRotation = localRotation * q;
             else rotation = q * rotation;
         }
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
