@@ -103,6 +103,8 @@ namespace BiomassConstructor
             // mergeSubMeshes is true, so the seven pieces become one submesh drawn with the single
             // shared metal material.
             combinedMesh.CombineMeshes(combineInstances.ToArray(), true, true);
+            UnityEngine.Object.Destroy(cylinderMesh);
+            UnityEngine.Object.Destroy(cubeMesh);
             // Normals are rebuilt after merging. The cylinder's bottom and the cube's stretched
             // faces then shade together as one solid.
             combinedMesh.RecalculateNormals();

@@ -658,13 +658,15 @@ namespace BiomassConstructor
 
         private static void OnStageStart(Stage stage)
         {
-            // The lists are cleared on every peer before the server check, so clients never keep
-            // references from the previous stage.
+            // The lists and the rebellion flag are cleared on every peer before the server check,
+            // so clients never keep references from the previous stage, and a rebellion left
+            // through the teleporter ends with its stage.
             ActiveDataCenters.Clear();
             ActiveSignalTowers.Clear();
             ActiveRebellionNodes.Clear();
             ActiveRogueMinions.Clear();
             ActiveRogueBossMaster = null;
+            RebellionActiveThisStage = false;
 
             if (!NetworkServer.active) return;
 

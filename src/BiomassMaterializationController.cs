@@ -8,11 +8,10 @@ using UnityEngine.AddressableAssets;
 namespace BiomassConstructor
 {
     /// <summary>
-    /// Lives for a single scan. Awake freezes the creature and moves it into the air in front of
-    /// its builder, Start disables the AI and builds the chamber, Update animates it for
+    /// Lives for a single scan. Awake freezes the creature, Start moves it into the air in front
+    /// of its builder, disables the AI and builds the chamber, Update animates it for
     /// scanDuration seconds, and then the component removes itself. isRogue and scanDuration must
-    /// be set before Start runs to affect the chamber colour and timing. isRogue is already read in
-    /// Awake when the focal point is chosen.
+    /// be set before Start runs to affect the focal point, the chamber colour and the timing.
     /// </summary>
     public class BiomassMaterializationController : MonoBehaviour
     {
@@ -45,6 +44,7 @@ namespace BiomassConstructor
         private GameObject groundGridPad;
         private GameObject[] pillarBeams;
         private Light scanLight;
+        private Material rogueChamberMaterial;
 
         private void Awake()
         {
@@ -80,7 +80,6 @@ namespace BiomassConstructor
             isFlying = flyingFlag;
 
             CalculateModelBounds();
-            DetermineDedicatedFocalPoint();
 
             // Lock spatial physics during scan
             if (motor != null)
@@ -210,6 +209,9 @@ namespace BiomassConstructor
 
         private void Start()
         {
+            // Chosen here, not in Awake, because isRogue is set only after AddComponent returns.
+            DetermineDedicatedFocalPoint();
+
             // Disable the master's AI so the creature cannot think or hunt during scan
             if (body?.master != null)
             {
@@ -250,6 +252,7 @@ namespace BiomassConstructor
                 // sharedMaterial. Editing the shared instance would turn every other chamber red
                 // too.
                 solidHoloMat = new Material(solidHoloMat);
+                rogueChamberMaterial = solidHoloMat;
                 solidHoloMat.color = chillColor;
                 if (solidHoloMat.HasProperty("_Color")) solidHoloMat.SetColor("_Color", chillColor);
                 if (solidHoloMat.HasProperty("_EmColor")) solidHoloMat.SetColor("_EmColor", new Color(1.8f, 0.15f, 0.15f, 1f));
@@ -440,6 +443,7 @@ namespace BiomassConstructor
 
             // Remove dynamic chamber
             if (vfxRoot != null) UnityEngine.Object.Destroy(vfxRoot);
+            if (rogueChamberMaterial != null) UnityEngine.Object.Destroy(rogueChamberMaterial);
         }
     }
 }

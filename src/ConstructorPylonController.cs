@@ -469,9 +469,16 @@ namespace BiomassConstructor
                 if (clone != null && clone.inventory != null)
                 {
                     // A clone keeps any equipment it already has, such as an elite affix, and only
-                    // takes the owner's equipment when it has none.
+                    // takes the owner's equipment when it has none. Health and damage boosts the copy
+                    // took away, such as an elite's, are given back.
                     EquipmentIndex prevEquip = clone.inventory.currentEquipmentIndex;
+                    int prevBoostHp = clone.inventory.GetItemCount(RoR2Content.Items.BoostHp);
+                    int prevBoostDamage = clone.inventory.GetItemCount(RoR2Content.Items.BoostDamage);
                     CopySafeCombatItems(clone.inventory, ownerMaster.inventory, false);
+                    prevBoostHp -= clone.inventory.GetItemCount(RoR2Content.Items.BoostHp);
+                    prevBoostDamage -= clone.inventory.GetItemCount(RoR2Content.Items.BoostDamage);
+                    if (prevBoostHp > 0) clone.inventory.GiveItem(RoR2Content.Items.BoostHp, prevBoostHp);
+                    if (prevBoostDamage > 0) clone.inventory.GiveItem(RoR2Content.Items.BoostDamage, prevBoostDamage);
                     if (prevEquip != EquipmentIndex.None) clone.inventory.SetEquipmentIndex(prevEquip);
                     else clone.inventory.CopyEquipmentFrom(ownerMaster.inventory);
                 }
@@ -1008,7 +1015,10 @@ namespace BiomassConstructor
                     if (pcmc != null && pcmc.master != null && pcmc.master.GetBody() != null)
                     {
                         ownerBody = pcmc.master.GetBody();
+                        // The inventory listener moves with the owner, so OnDestroy removes it.
+                        if (subscribedToInventory && ownerMaster != null && ownerMaster.inventory != null) ownerMaster.inventory.onInventoryChanged -= OnOwnerInventoryChanged;
                         ownerMaster = pcmc.master;
+                        if (subscribedToInventory && ownerMaster.inventory != null) ownerMaster.inventory.onInventoryChanged += OnOwnerInventoryChanged;
                         break;
                     }
                 }

@@ -75,6 +75,13 @@ namespace BiomassConstructor.Tests
             float health = playerBody.healthComponent.health;
             playerBody.healthComponent.TakeDamage(new DamageInfo { attacker = bossBody.gameObject, damage = 100f });
             Assert.Equal(health - 65f, playerBody.healthComponent.health, 3);
+
+            // Leaving through the teleporter with the boss alive ends the rebellion: kills count again.
+            TeleporterInteraction.HostFinishTeleporter();
+            Stage.HostStartStage("foggyswamp");
+            CharacterBody lemurian = Game.SpawnMonster("LemurianMaster", new Vector3(10f, 0f, 0f)).GetBody();
+            lemurian.healthComponent.TakeDamage(new DamageInfo { attacker = playerBody.gameObject, damage = 1e6f });
+            Assert.Equal(1, BiomassExpansionManager.StageKillProgress);
             Assert.Empty(UnityEngine.Host.Exceptions);
         }
     }

@@ -27,10 +27,10 @@ namespace BiomassConstructor.Tests
             CharacterMaster clone = NextClone();
             CharacterBody body = clone.GetBody();
             HurtBoxGroup group = body.GetComponentInChildren<HurtBoxGroup>();
-            Assert.True(body.transform.position.y > 2f, body.transform.position.ToString());
             Assert.False(group.hurtBoxes[0].gameObject.activeSelf);
             Assert.False(body.characterMotor.enabled);
             UnityEngine.Host.Step();
+            Assert.True(body.transform.position.y > 2f, body.transform.position.ToString());
             Assert.False(clone.GetComponent<BaseAI>().enabled);
             Assert.NotNull(GameObject.Find("BiomassVirtualChamber_Root"));
 
