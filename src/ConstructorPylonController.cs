@@ -469,8 +469,8 @@ namespace BiomassConstructor
                 if (clone != null && clone.inventory != null)
                 {
                     // A clone keeps any equipment it already has, such as an elite affix, and only
-                    // takes the owner's equipment when it has none. Health and damage boosts the copy
-                    // took away, such as an elite's, are given back.
+                    // takes the owner's equipment when it has none. Health and damage boosts the
+                    // copy took away, such as an elite's, are given back.
                     EquipmentIndex prevEquip = clone.inventory.currentEquipmentIndex;
                     int prevBoostHp = clone.inventory.GetItemCount(RoR2Content.Items.BoostHp);
                     int prevBoostDamage = clone.inventory.GetItemCount(RoR2Content.Items.BoostDamage);
