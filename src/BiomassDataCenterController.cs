@@ -446,17 +446,21 @@ namespace BiomassConstructor
                 coreFloatingCrystal.localPosition = new Vector3(0f, hoverMath, 0f);
             }
 
-            // Returns the first living player found within the zone, not the closest. The returned
-            // distance is that player's, so the 8.5-unit interact check below tests only that one
-            // player.
+            // Returns the first living player found within the zone, not the closest. The interact
+            // check below tests every living player, not only this one.
             CharacterBody master = GetLocalPlayerInRadius(HoldoutRadius, out float distance);
 
             if (!isActivated)
             {
                 // Interact distance: 8.5 units
-                if (master != null && distance <= 8.5f && master.inputBank != null && master.inputBank.interact.justPressed)
+                foreach (var instance in PlayerCharacterMasterController.instances)
                 {
-                    ActivateDataCenter();
+                    var body = instance?.master?.GetBody();
+                    if (body != null && body.healthComponent != null && body.healthComponent.alive && Vector3.Distance(body.corePosition, transform.position) <= 8.5f && body.inputBank != null && body.inputBank.interact.justPressed)
+                    {
+                        ActivateDataCenter();
+                        break;
+                    }
                 }
             }
             else
