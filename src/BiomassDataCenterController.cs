@@ -448,7 +448,7 @@ namespace BiomassConstructor
 
             // Returns the first living player found within the zone, not the closest. The interact
             // check below tests every living player, not only this one.
-            CharacterBody master = GetLocalPlayerInRadius(HoldoutRadius, out float distance);
+            CharacterBody master = GetLocalPlayerInRadius(HoldoutRadius, out _);
 
             if (!isActivated)
             {
