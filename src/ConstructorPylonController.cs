@@ -1721,8 +1721,7 @@ namespace BiomassConstructor
                 return false;
             }
 
-            // The single & is a non-short-circuit AND on two bools. The result is the same as &&.
-            if (accentTex != null & isHover) GUI.DrawTexture(pill, accentTex);
+            if (accentTex != null && isHover) GUI.DrawTexture(pill, accentTex);
             else if (s_texInspectSlateBg != null) GUI.DrawTexture(pill, s_texInspectSlateBg);
             DrawWireframeBorder(pill, 1f, isHover ? s_texWhiteLine : s_texMutedBorder);
 
