@@ -1294,61 +1294,61 @@ namespace BiomassConstructor
 
             // Survivor masters missing from the catalog were filtered out above, so only loaded
             // ones can be chosen.
-            MasterCatalog.MasterIndex ri = validSurvivors[UnityEngine.Random.Range(0, validSurvivors.Count)];
-            GameObject mp = MasterCatalog.GetMasterPrefab(ri);
-            if (mp == null) return;
+            MasterCatalog.MasterIndex survivorIndex = validSurvivors[UnityEngine.Random.Range(0, validSurvivors.Count)];
+            GameObject masterPrefab = MasterCatalog.GetMasterPrefab(survivorIndex);
+            if (masterPrefab == null) return;
 
             // A normalized unit-circle point puts the ally exactly 3.5m away, on a ring rather
             // than inside a disc.
             Vector2 circlePos = UnityEngine.Random.insideUnitCircle.normalized * 3.5f;
-            Vector3 ap = BiomassConstructorPlugin.SnapPositionToGround(transform.position + new Vector3(circlePos.x, 0f, circlePos.y), 1.2f);
+            Vector3 spawnPos = BiomassConstructorPlugin.SnapPositionToGround(transform.position + new Vector3(circlePos.x, 0f, circlePos.y), 1.2f);
 
-            GameObject sinst = Instantiate(mp, ap, Quaternion.identity);
-            BiomassSummonMarker mk = sinst.AddComponent<BiomassSummonMarker>();
-            mk.isSurvivorAlly = true;
-            mk.maxLifetime = SurvivorAllyLifetimeSeconds;
+            GameObject allyObj = Instantiate(masterPrefab, spawnPos, Quaternion.identity);
+            BiomassSummonMarker marker = allyObj.AddComponent<BiomassSummonMarker>();
+            marker.isSurvivorAlly = true;
+            marker.maxLifetime = SurvivorAllyLifetimeSeconds;
 
-            InjectFollowLeaderDrivers(sinst);
+            InjectFollowLeaderDrivers(allyObj);
 
-            CharacterMaster sm = sinst.GetComponent<CharacterMaster>();
-            if (sm != null)
+            CharacterMaster allyMaster = allyObj.GetComponent<CharacterMaster>();
+            if (allyMaster != null)
             {
-                sm.teamIndex = TeamIndex.Player;
-                if (sm.minionOwnership != null && pylonBody != null && pylonBody.master != null)
-                    sm.minionOwnership.SetOwner(pylonBody.master);
+                allyMaster.teamIndex = TeamIndex.Player;
+                if (allyMaster.minionOwnership != null && pylonBody != null && pylonBody.master != null)
+                    allyMaster.minionOwnership.SetOwner(pylonBody.master);
 
                 // The team and owner are set before NetworkServer.Spawn, so they are part of the
                 // first replicated state.
-                NetworkServer.Spawn(sinst);
+                NetworkServer.Spawn(allyObj);
 
-                if (ownerMaster != null && ownerMaster.inventory != null && sm.inventory != null)
+                if (ownerMaster != null && ownerMaster.inventory != null && allyMaster.inventory != null)
                 {
-                    CopySafeCombatItems(sm.inventory, ownerMaster.inventory, true);
+                    CopySafeCombatItems(allyMaster.inventory, ownerMaster.inventory, true);
                 }
 
-                sm.SpawnBodyHere();
-                CharacterBody sb = sm.GetBody();
-                if (sb != null && sb.healthComponent != null && sb.healthComponent.alive)
+                allyMaster.SpawnBodyHere();
+                CharacterBody allyBody = allyMaster.GetBody();
+                if (allyBody != null && allyBody.healthComponent != null && allyBody.healthComponent.alive)
                 {
-                    sb.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 3.5f);
+                    allyBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 3.5f);
                     if (BiomassConstructorPlugin.SpawnVfxPrefab != null)
-                        EffectManager.SpawnEffect(BiomassConstructorPlugin.SpawnVfxPrefab, new EffectData { origin = ap, scale = 3.2f }, true);
+                        EffectManager.SpawnEffect(BiomassConstructorPlugin.SpawnVfxPrefab, new EffectData { origin = spawnPos, scale = 3.2f }, true);
                     Util.PlaySound("Play_item_use_gummyClone_spawn", base.gameObject);
 
-                    BaseAI sai = sinst.GetComponent<BaseAI>();
-                    if (sai != null)
+                    BaseAI allyAI = allyObj.GetComponent<BaseAI>();
+                    if (allyAI != null)
                     {
-                        if (ownerBody != null) sai.leader.gameObject = ownerBody.gameObject;
-                        if (currentAttackTarget != null) sai.currentEnemy.gameObject = currentAttackTarget.gameObject;
+                        if (ownerBody != null) allyAI.leader.gameObject = ownerBody.gameObject;
+                        if (currentAttackTarget != null) allyAI.currentEnemy.gameObject = currentAttackTarget.gameObject;
                     }
-                    ActiveSurvivorAllyMaster = sm;
+                    ActiveSurvivorAllyMaster = allyMaster;
                     UpdateHudDisplay();
                 }
                 else
                 {
                     // If the body failed to spawn or died at once, the marker cleans up the
                     // master.
-                    mk.PurgeSelfFromServer();
+                    marker.PurgeSelfFromServer();
                 }
             }
         }
@@ -1447,9 +1447,9 @@ namespace BiomassConstructor
 
             if (PendingUpgradePoints > 0)
             {
-                string ptLabel = (PendingUpgradePoints == 1) ? "1 Point" : $"{PendingUpgradePoints} Points";
-                string richMainLabel = "<color=#F2C94C>E</color> Evolve Pylon (" + ptLabel + ")";
-                string plainShadowLabel = "E Evolve Pylon (" + ptLabel + ")";
+                string pointsLabel = (PendingUpgradePoints == 1) ? "1 Point" : $"{PendingUpgradePoints} Points";
+                string richMainLabel = "<color=#F2C94C>E</color> Evolve Pylon (" + pointsLabel + ")";
+                string plainShadowLabel = "E Evolve Pylon (" + pointsLabel + ")";
                 DrawShadowedRor2Text(new Rect(cX, cY, 420f, 26f), richMainLabel, plainShadowLabel, 16);
                 cY += 23f;
             }
@@ -1479,11 +1479,11 @@ namespace BiomassConstructor
             string squadList = squadLines.Count > 0 ? string.Join(", ", squadLines) : "None";
 
             int reqNext = GetRequiredBiomassForNextLevel(SavedLevel);
-            string bmLabel = (SavedLevel >= MaxPylonLevel) ? "MAX" : $"{Mathf.FloorToInt(SavedBiomass)}/{reqNext}";
-            int maxC = GetMaxCloneCapacity();
-            int eliteP = Mathf.RoundToInt(GetEliteSpawnChance() * 100f);
-            int turretC = GetTargetGuardTurretCount();
-            float healR = GetHealRadius();
+            string biomassLabel = (SavedLevel >= MaxPylonLevel) ? "MAX" : $"{Mathf.FloorToInt(SavedBiomass)}/{reqNext}";
+            int maxClones = GetMaxCloneCapacity();
+            int elitePercent = Mathf.RoundToInt(GetEliteSpawnChance() * 100f);
+            int turretTarget = GetTargetGuardTurretCount();
+            float healRadius = GetHealRadius();
 
             float bw = Mathf.Min(820f, Screen.width * 0.64f);
             float bh = 128f;
@@ -1504,31 +1504,31 @@ namespace BiomassConstructor
             float rStartX = iconRect.xMax + 20f;
             float rMaxW = slateRect.width - (iconRect.width + 52f);
 
-            string pwText = PendingUpgradePoints > 0 ? $"Constructor Pylon [Lv. {SavedLevel}/{MaxPylonLevel}]  [{PendingUpgradePoints} Evolution Ready]" : $"Constructor Pylon [Lv. {SavedLevel}/{MaxPylonLevel}]";
-            string pwRichText = PendingUpgradePoints > 0 ? $"Constructor Pylon <color=#7CE882>[Lv. {SavedLevel}/{MaxPylonLevel}]</color>   <color=#F2C94C>[{PendingUpgradePoints} Evolution Ready]</color>" : $"Constructor Pylon <color=#7CE882>[Lv. {SavedLevel}/{MaxPylonLevel}]</color>";
-            DrawShadowedRor2Text(new Rect(rStartX, slateRect.y + 12f, rMaxW, 26f), pwRichText, pwText, 19);
+            string titleText = PendingUpgradePoints > 0 ? $"Constructor Pylon [Lv. {SavedLevel}/{MaxPylonLevel}]  [{PendingUpgradePoints} Evolution Ready]" : $"Constructor Pylon [Lv. {SavedLevel}/{MaxPylonLevel}]";
+            string titleRichText = PendingUpgradePoints > 0 ? $"Constructor Pylon <color=#7CE882>[Lv. {SavedLevel}/{MaxPylonLevel}]</color>   <color=#F2C94C>[{PendingUpgradePoints} Evolution Ready]</color>" : $"Constructor Pylon <color=#7CE882>[Lv. {SavedLevel}/{MaxPylonLevel}]</color>";
+            DrawShadowedRor2Text(new Rect(rStartX, slateRect.y + 12f, rMaxW, 26f), titleRichText, titleText, 19);
 
             GUIStyle lineStyle = CreateRor2LabelStyle(13, new Color(0.92f, 0.94f, 0.97f), false);
 
-            string line1 = "Biomass: <color=#7CE882>" + bmLabel + "</color>   •   " +
+            string line1 = "Biomass: <color=#7CE882>" + biomassLabel + "</color>   •   " +
                            $"Cycle: <color=#F2C94C>{GetCloneInterval():0.0}s</color>   •   " +
-                           $"Clones: <color=#5CE1E6>{ActiveClones.Count}/{maxC}</color>   •   " +
-                           $"Elite: <color=#FF766B>{eliteP}%</color>   •   " +
+                           $"Clones: <color=#5CE1E6>{ActiveClones.Count}/{maxClones}</color>   •   " +
+                           $"Elite: <color=#FF766B>{elitePercent}%</color>   •   " +
                            $"Armor: <color=#F2C94C>{pylonBody.armor:0}</color>";
 
             string line2 = $"Paths: <color=#FF766B>Apex {PathA_ApexRank}/5</color>  |  " +
                            $"<color=#5CE1E6>Fortress {PathB_FortressRank}/5</color>  |  " +
                            $"<color=#7CE882>Nexus {PathC_NexusRank}/5</color>";
-            if (turretC > 0) line2 += $"   •   Guards: <color=#5CE1E6>{ActiveGuardTurrets.Count}/{turretC}</color>";
-            if (healR > 0f)
+            if (turretTarget > 0) line2 += $"   •   Guards: <color=#5CE1E6>{ActiveGuardTurrets.Count}/{turretTarget}</color>";
+            if (healRadius > 0f)
             {
-                float hp = PathC_NexusRank >= 3 ? 5.5f : 3.5f;
-                line2 += $"   •   Ward: <color=#7CE882>{healR:0}m ({hp:0.#}%/s)</color>";
+                float healPercent = PathC_NexusRank >= 3 ? 5.5f : 3.5f;
+                line2 += $"   •   Ward: <color=#7CE882>{healRadius:0}m ({healPercent:0.#}%/s)</color>";
             }
             if (PathB_FortressRank >= 3)
             {
-                string shTxt = (activeBubbleShieldObj != null) ? "<color=#5CE1E6>Shield: Active</color>" : "<color=#F2C94C>Shield: Recharging (2s)</color>";
-                line2 += $"   •   {shTxt}";
+                string shieldText = (activeBubbleShieldObj != null) ? "<color=#5CE1E6>Shield: Active</color>" : "<color=#F2C94C>Shield: Recharging (2s)</color>";
+                line2 += $"   •   {shieldText}";
             }
             if (PathB_FortressRank >= 5)
             {
@@ -1696,10 +1696,10 @@ namespace BiomassConstructor
 
             if (accentTex != null) GUI.DrawTexture(new Rect(rect.x + 2f, rect.y + 2f, rect.width - 4f, 4f), accentTex);
 
-            GUIStyle tEvol = CreateRor2LabelStyle(14, isHover ? new Color(1f, 0.92f, 0.45f) : Color.white, false);
-            GUIStyle dEvol = CreateRor2LabelStyle(11, new Color(0.90f, 0.93f, 0.96f), true);
+            GUIStyle titleStyle = CreateRor2LabelStyle(14, isHover ? new Color(1f, 0.92f, 0.45f) : Color.white, false);
+            GUIStyle descStyle = CreateRor2LabelStyle(11, new Color(0.90f, 0.93f, 0.96f), true);
 
-            GUI.Label(new Rect(rect.x + 12f, rect.y + 12f, rect.width - 24f, 20f), "<b>" + title + "</b>", tEvol);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 12f, rect.width - 24f, 20f), "<b>" + title + "</b>", titleStyle);
 
             for (int r = 0; r < MaxPathTier; r++)
             {
@@ -1710,14 +1710,14 @@ namespace BiomassConstructor
             }
 
             if (s_texMutedBorder != null) GUI.DrawTexture(new Rect(rect.x + 12f, rect.y + 52f, rect.width - 24f, 1f), s_texMutedBorder);
-            GUI.Label(new Rect(rect.x + 12f, rect.y + 60f, rect.width - 24f, 148f), desc, dEvol);
+            GUI.Label(new Rect(rect.x + 12f, rect.y + 60f, rect.width - 24f, 148f), desc, descStyle);
 
             Rect pill = new Rect(rect.x + 12f, rect.y + rect.height - 34f, rect.width - 24f, 22f);
             if (isMaxed)
             {
                 if (s_texInspectSlateBg != null) GUI.DrawTexture(pill, s_texInspectSlateBg);
-                GUIStyle sty = CreateRor2LabelStyle(11, new Color(0.95f, 0.82f, 0.30f), false);
-                GUI.Label(new Rect(pill.x + 52f, pill.y + 3f, pill.width - 56f, 18f), "<b>MAXED (5/5)</b>", sty);
+                GUIStyle maxedStyle = CreateRor2LabelStyle(11, new Color(0.95f, 0.82f, 0.30f), false);
+                GUI.Label(new Rect(pill.x + 52f, pill.y + 3f, pill.width - 56f, 18f), "<b>MAXED (5/5)</b>", maxedStyle);
                 return false;
             }
 
@@ -1725,8 +1725,8 @@ namespace BiomassConstructor
             else if (s_texInspectSlateBg != null) GUI.DrawTexture(pill, s_texInspectSlateBg);
             DrawWireframeBorder(pill, 1f, isHover ? s_texWhiteLine : s_texMutedBorder);
 
-            GUIStyle sp = CreateRor2LabelStyle(11, isHover ? Color.black : Color.white, false);
-            GUI.Label(new Rect(pill.x + 42f, pill.y + 3f, pill.width - 46f, 18f), $"<b>UNLOCK TIER {currentRank + 1} [{index}]</b>", sp);
+            GUIStyle unlockStyle = CreateRor2LabelStyle(11, isHover ? Color.black : Color.white, false);
+            GUI.Label(new Rect(pill.x + 42f, pill.y + 3f, pill.width - 46f, 18f), $"<b>UNLOCK TIER {currentRank + 1} [{index}]</b>", unlockStyle);
             return GUI.Button(rect, GUIContent.none, GUIStyle.none);
         }
 
@@ -1845,11 +1845,11 @@ namespace BiomassConstructor
             // This only fills up to the target count and never removes extra turrets.
             if (desired <= 0 || ActiveGuardTurrets.Count >= desired) return;
 
-            MasterCatalog.MasterIndex ti = MasterCatalog.FindMasterIndex("Turret1Master");
-            if (ti == MasterCatalog.MasterIndex.none) ti = MasterCatalog.FindMasterIndex("EngiTurretMaster");
+            MasterCatalog.MasterIndex turretIndex = MasterCatalog.FindMasterIndex("Turret1Master");
+            if (turretIndex == MasterCatalog.MasterIndex.none) turretIndex = MasterCatalog.FindMasterIndex("EngiTurretMaster");
 
-            GameObject tp = MasterCatalog.GetMasterPrefab(ti);
-            if (tp == null) return;
+            GameObject turretPrefab = MasterCatalog.GetMasterPrefab(turretIndex);
+            if (turretPrefab == null) return;
 
             Vector3[] offsets = new[] { 
                 new Vector3(3.8f, 0f, 3.8f), 
@@ -1861,45 +1861,45 @@ namespace BiomassConstructor
             {
                 int idx = ActiveGuardTurrets.Count;
                 // Spawn spots cycle through four diagonal offsets by list index.
-                Vector3 sp = BiomassConstructorPlugin.SnapPositionToGround(transform.position + offsets[idx % 4], 0.05f);
-                GameObject tinst = Instantiate(tp, sp, Quaternion.identity);
-                BiomassSummonMarker mk = tinst.AddComponent<BiomassSummonMarker>();
-                mk.isGuardTurret = true;
-                mk.linkedPylonBody = pylonBody;
+                Vector3 spawnPos = BiomassConstructorPlugin.SnapPositionToGround(transform.position + offsets[idx % 4], 0.05f);
+                GameObject turretObj = Instantiate(turretPrefab, spawnPos, Quaternion.identity);
+                BiomassSummonMarker marker = turretObj.AddComponent<BiomassSummonMarker>();
+                marker.isGuardTurret = true;
+                marker.linkedPylonBody = pylonBody;
 
-                CharacterMaster tm = tinst.GetComponent<CharacterMaster>();
+                CharacterMaster turretMaster = turretObj.GetComponent<CharacterMaster>();
                 // If the prefab has no master, the instance is left behind and the loop stops,
                 // since the count would never rise.
-                if (tm == null) break;
+                if (turretMaster == null) break;
 
-                tm.teamIndex = TeamIndex.Player;
-                if (tm.minionOwnership != null && pylonBody != null && pylonBody.master != null)
-                    tm.minionOwnership.SetOwner(pylonBody.master);
+                turretMaster.teamIndex = TeamIndex.Player;
+                if (turretMaster.minionOwnership != null && pylonBody != null && pylonBody.master != null)
+                    turretMaster.minionOwnership.SetOwner(pylonBody.master);
 
-                NetworkServer.Spawn(tinst);
-                if (tm.inventory != null)
+                NetworkServer.Spawn(turretObj);
+                if (turretMaster.inventory != null)
                 {
                     // The stat boost items scale with the current level only when the turret is
                     // spawned, and are not updated later.
-                    if (RoR2Content.Items.BoostHp != null) tm.inventory.GiveItem(RoR2Content.Items.BoostHp, SavedLevel);
-                    if (RoR2Content.Items.BoostDamage != null) tm.inventory.GiveItem(RoR2Content.Items.BoostDamage, Mathf.Max(1, SavedLevel / 2));
+                    if (RoR2Content.Items.BoostHp != null) turretMaster.inventory.GiveItem(RoR2Content.Items.BoostHp, SavedLevel);
+                    if (RoR2Content.Items.BoostDamage != null) turretMaster.inventory.GiveItem(RoR2Content.Items.BoostDamage, Mathf.Max(1, SavedLevel / 2));
                 }
 
-                tm.SpawnBodyHere();
-                CharacterBody tb = tm.GetBody();
-                if (tb != null)
+                turretMaster.SpawnBodyHere();
+                CharacterBody turretBody = turretMaster.GetBody();
+                if (turretBody != null)
                 {
                     if (PathB_FortressRank >= 4)
                     {
-                        tb.baseAttackSpeed *= 1.35f;
-                        tb.baseArmor += 45f;
+                        turretBody.baseAttackSpeed *= 1.35f;
+                        turretBody.baseArmor += 45f;
                     }
 
                     if (nativeTurretMaterial != null)
                     {
-                        if (tb.modelLocator?.modelTransform != null)
+                        if (turretBody.modelLocator?.modelTransform != null)
                         {
-                            SkinnedMeshRenderer[] smrs = tb.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+                            SkinnedMeshRenderer[] smrs = turretBody.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>(true);
                             for (int i = 0; i < smrs.Length; i++)
                             {
                                 SkinnedMeshRenderer smr = smrs[i];
@@ -1911,12 +1911,12 @@ namespace BiomassConstructor
                         }
                     }
 
-                    CharacterDeathBehavior cdb = tb.GetComponent<CharacterDeathBehavior>();
+                    CharacterDeathBehavior deathBehavior = turretBody.GetComponent<CharacterDeathBehavior>();
                     // A plain death state is used for turrets instead of the prefab's own.
-                    if (cdb != null) cdb.deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
+                    if (deathBehavior != null) deathBehavior.deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
                 }
 
-                ActiveGuardTurrets.Add(tm);
+                ActiveGuardTurrets.Add(turretMaster);
             }
         }
 
@@ -1953,12 +1953,12 @@ namespace BiomassConstructor
 
         private void FindTargetGlobalAndDirectClones()
         {
-            CharacterBody nearestValidClone = null;
-            float nearestDist = float.MaxValue;
+            CharacterBody nearestClonable = null;
+            float nearestSqrDist = float.MaxValue;
             CharacterBody nearestToOwner = null;
-            float nearestToOwnerDist = float.MaxValue;
+            float nearestToOwnerSqrDist = float.MaxValue;
             CharacterBody closestAnyEnemy = null;
-            float closestAnyDist = float.MaxValue;
+            float closestAnySqrDist = float.MaxValue;
 
             var readOnlyBodies = CharacterBody.readOnlyInstancesList;
             for (int i = 0; i < readOnlyBodies.Count; i++)
@@ -1966,27 +1966,27 @@ namespace BiomassConstructor
                 CharacterBody b = readOnlyBodies[i];
                 if (!IsEnemyValidToAttack(b)) continue;
 
-                float dist = (b.corePosition - transform.position).sqrMagnitude;
-                if (dist < closestAnyDist)
+                float sqrDist = (b.corePosition - transform.position).sqrMagnitude;
+                if (sqrDist < closestAnySqrDist)
                 {
-                    closestAnyDist = dist;
+                    closestAnySqrDist = sqrDist;
                     closestAnyEnemy = b;
                 }
 
                 if (IsEnemyValidForCloning(b))
                 {
-                    if (dist < nearestDist)
+                    if (sqrDist < nearestSqrDist)
                     {
-                        nearestDist = dist;
-                        nearestValidClone = b;
+                        nearestSqrDist = sqrDist;
+                        nearestClonable = b;
                     }
 
                     if (ownerBody != null)
                     {
-                        float ownerDist = (b.corePosition - ownerBody.corePosition).sqrMagnitude;
-                        if (ownerDist < nearestToOwnerDist)
+                        float ownerSqrDist = (b.corePosition - ownerBody.corePosition).sqrMagnitude;
+                        if (ownerSqrDist < nearestToOwnerSqrDist)
                         {
-                            nearestToOwnerDist = ownerDist;
+                            nearestToOwnerSqrDist = ownerSqrDist;
                             nearestToOwner = b;
                         }
                     }
@@ -1994,12 +1994,12 @@ namespace BiomassConstructor
             }
 
             currentAttackTarget = closestAnyEnemy;
-            CharacterBody chosenTargetForClone = nearestValidClone;
+            CharacterBody chosenTargetForClone = nearestClonable;
             // 3600 is a squared distance, or 60m. If the nearest clonable enemy to the pylon is
             // farther than that, the one nearest the owner is used.
-            if (nearestValidClone == null || nearestDist > 3600f) 
+            if (nearestClonable == null || nearestSqrDist > 3600f) 
             {
-                chosenTargetForClone = nearestToOwner ?? nearestValidClone;
+                chosenTargetForClone = nearestToOwner ?? nearestClonable;
             }
             
             // LastValidMasterIndex is kept when no clonable enemy is found, so spawning continues
@@ -2059,89 +2059,89 @@ namespace BiomassConstructor
             // With nothing ever seen, this falls back to a golem, then a lemurian.
             if (LastValidMasterIndex != MasterCatalog.MasterIndex.none) return LastValidMasterIndex;
 
-            MasterCatalog.MasterIndex gi = MasterCatalog.FindMasterIndex("GolemMaster");
-            if (gi == MasterCatalog.MasterIndex.none) gi = MasterCatalog.FindMasterIndex("LemurianMaster");
-            return gi;
+            MasterCatalog.MasterIndex fallbackIndex = MasterCatalog.FindMasterIndex("GolemMaster");
+            if (fallbackIndex == MasterCatalog.MasterIndex.none) fallbackIndex = MasterCatalog.FindMasterIndex("LemurianMaster");
+            return fallbackIndex;
         }
 
         private void SpawnClone()
         {
-            MasterCatalog.MasterIndex ci = GetSafeCloneMasterIndex();
-            if (ci == MasterCatalog.MasterIndex.none) return;
+            MasterCatalog.MasterIndex cloneIndex = GetSafeCloneMasterIndex();
+            if (cloneIndex == MasterCatalog.MasterIndex.none) return;
 
-            GameObject mp = MasterCatalog.GetMasterPrefab(ci);
-            if (mp == null) return;
+            GameObject masterPrefab = MasterCatalog.GetMasterPrefab(cloneIndex);
+            if (masterPrefab == null) return;
 
             Vector2 circlePos = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(2.5f, 4.5f);
-            Vector3 ap = BiomassConstructorPlugin.SnapPositionToGround(transform.position + new Vector3(circlePos.x, 0f, circlePos.y), 1.2f);
+            Vector3 spawnPos = BiomassConstructorPlugin.SnapPositionToGround(transform.position + new Vector3(circlePos.x, 0f, circlePos.y), 1.2f);
 
-            GameObject minst = Instantiate(mp, ap, Quaternion.identity);
-            BiomassSummonMarker mk = minst.AddComponent<BiomassSummonMarker>();
-            mk.isCloneUnit = true;
+            GameObject cloneObj = Instantiate(masterPrefab, spawnPos, Quaternion.identity);
+            BiomassSummonMarker marker = cloneObj.AddComponent<BiomassSummonMarker>();
+            marker.isCloneUnit = true;
 
-            InjectFollowLeaderDrivers(minst);
+            InjectFollowLeaderDrivers(cloneObj);
 
-            CharacterMaster cm = minst.GetComponent<CharacterMaster>();
-            if (cm != null)
+            CharacterMaster cloneMaster = cloneObj.GetComponent<CharacterMaster>();
+            if (cloneMaster != null)
             {
-                cm.teamIndex = TeamIndex.Player;
-                if (cm.minionOwnership != null && pylonBody != null && pylonBody.master != null)
-                    cm.minionOwnership.SetOwner(pylonBody.master);
+                cloneMaster.teamIndex = TeamIndex.Player;
+                if (cloneMaster.minionOwnership != null && pylonBody != null && pylonBody.master != null)
+                    cloneMaster.minionOwnership.SetOwner(pylonBody.master);
 
-                NetworkServer.Spawn(minst);
-                if (ownerMaster != null && ownerMaster.inventory != null && cm.inventory != null)
+                NetworkServer.Spawn(cloneObj);
+                if (ownerMaster != null && ownerMaster.inventory != null && cloneMaster.inventory != null)
                 {
-                    CopySafeCombatItems(cm.inventory, ownerMaster.inventory, true);
+                    CopySafeCombatItems(cloneMaster.inventory, ownerMaster.inventory, true);
                 }
 
                 // Equipment and items are granted before SpawnBodyHere, so the body spawns with
                 // them. The elite buff is added after, because it needs the body.
                 bool spawnElite = UnityEngine.Random.value <= GetEliteSpawnChance();
                 BuffDef activeEliteBuff = null;
-                if (spawnElite && cm.inventory != null)
+                if (spawnElite && cloneMaster.inventory != null)
                 {
-                    activeEliteBuff = AssignTrueEliteEquipment(cm.inventory);
+                    activeEliteBuff = AssignTrueEliteEquipment(cloneMaster.inventory);
                 }
 
-                cm.SpawnBodyHere();
-                CharacterBody cb = cm.GetBody();
-                if (cb != null && cb.healthComponent != null && cb.healthComponent.alive)
+                cloneMaster.SpawnBodyHere();
+                CharacterBody cloneBody = cloneMaster.GetBody();
+                if (cloneBody != null && cloneBody.healthComponent != null && cloneBody.healthComponent.alive)
                 {
                     if (BiomassConstructorPlugin.SpawnVfxPrefab != null)
-                        EffectManager.SpawnEffect(BiomassConstructorPlugin.SpawnVfxPrefab, new EffectData { origin = ap, scale = 2.6f }, true);
+                        EffectManager.SpawnEffect(BiomassConstructorPlugin.SpawnVfxPrefab, new EffectData { origin = spawnPos, scale = 2.6f }, true);
 
                     float invulDur = 3.0f + (PathC_NexusRank >= 1 ? 1.5f : 0f) + (PathC_NexusRank >= 5 ? 2.5f : 0f);
-                    cb.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, invulDur);
+                    cloneBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, invulDur);
 
                     if (activeEliteBuff != null)
                     {
-                        cb.AddBuff(activeEliteBuff);
+                        cloneBody.AddBuff(activeEliteBuff);
                     }
 
-                    DisableFriendlySacrificeSkills(cb);
+                    DisableFriendlySacrificeSkills(cloneBody);
 
                     // Clone stats scale as 0.70 + 0.02 per level, for example 0.72x at level 1 and
                     // 1.30x at level 30.
                     float balance = 0.70f + (SavedLevel * 0.02f);
-                    cb.baseDamage *= balance; 
-                    cb.baseMaxHealth *= balance;
+                    cloneBody.baseDamage *= balance; 
+                    cloneBody.baseMaxHealth *= balance;
 
                     if (PathA_ApexRank >= 1)
                     {
-                        cb.baseAttackSpeed *= 1.15f;
-                        cb.baseMoveSpeed *= 1.15f;
+                        cloneBody.baseAttackSpeed *= 1.15f;
+                        cloneBody.baseMoveSpeed *= 1.15f;
                     }
-                    if (PathA_ApexRank >= 2) cb.baseDamage *= 1.15f;
-                    if (PathC_NexusRank >= 1) cb.baseMaxHealth *= 1.20f;
+                    if (PathA_ApexRank >= 2) cloneBody.baseDamage *= 1.15f;
+                    if (PathC_NexusRank >= 1) cloneBody.baseMaxHealth *= 1.20f;
 
-                    BaseAI ai = minst.GetComponent<BaseAI>();
+                    BaseAI ai = cloneObj.GetComponent<BaseAI>();
                     if (ai != null)
                     {
                         if (ownerBody != null) ai.leader.gameObject = ownerBody.gameObject;
                         if (currentAttackTarget != null) ai.currentEnemy.gameObject = currentAttackTarget.gameObject;
                     }
 
-                    ActiveClones.Add(cm);
+                    ActiveClones.Add(cloneMaster);
                     UpdateHudDisplay();
                 }
                 else
@@ -2149,7 +2149,7 @@ namespace BiomassConstructor
                     // A failed spawn clears the remembered type, so the next cycle does not keep
                     // retrying the same master.
                     LastValidMasterIndex = MasterCatalog.MasterIndex.none;
-                    mk.PurgeSelfFromServer();
+                    marker.PurgeSelfFromServer();
                 }
             }
         }
@@ -2208,11 +2208,11 @@ namespace BiomassConstructor
                 pylonBody.portraitIcon = BiomassConstructorPlugin.CustomPylonIconTex;
             }
 
-            string hr = PendingUpgradePoints > 0 ? $"Constructor Pylon [Lv.{SavedLevel}] [E]" : $"Constructor Pylon [Lv.{SavedLevel}]";
-            pylonBody.baseNameToken = hr;
+            string hudName = PendingUpgradePoints > 0 ? $"Constructor Pylon [Lv.{SavedLevel}] [E]" : $"Constructor Pylon [Lv.{SavedLevel}]";
+            pylonBody.baseNameToken = hudName;
             // This overwrites the shared engineer turret name token for the current language, so
             // every body using that token shows this label.
-            Language.currentLanguage?.SetStringByToken("ENGI_TURRET_BODY_NAME", hr);
+            Language.currentLanguage?.SetStringByToken("ENGI_TURRET_BODY_NAME", hudName);
         }
 
         private void OnCharacterDeathGlobal(DamageReport damageReport)
