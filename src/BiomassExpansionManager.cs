@@ -454,9 +454,9 @@ namespace BiomassConstructor
 
         public static bool AreAllEvolutionPathsMaxed()
         {
-            return ConstructorPylonController.PathA_ApexRank >= 5 &&
-                   ConstructorPylonController.PathB_FortressRank >= 5 &&
-                   ConstructorPylonController.PathC_NexusRank >= 5;
+            return ConstructorPylonController.PathA_ApexRank >= ConstructorPylonController.MaxPathTier &&
+                   ConstructorPylonController.PathB_FortressRank >= ConstructorPylonController.MaxPathTier &&
+                   ConstructorPylonController.PathC_NexusRank >= ConstructorPylonController.MaxPathTier;
         }
 
         /// <summary>
@@ -467,7 +467,7 @@ namespace BiomassConstructor
         /// </summary>
         public static void ConsumeExcessEvolutionPointsIfMaxed(CharacterBody pylonBody = null)
         {
-            int maxPossible = (5 - ConstructorPylonController.PathA_ApexRank) + (5 - ConstructorPylonController.PathB_FortressRank) + (5 - ConstructorPylonController.PathC_NexusRank);
+            int maxPossible = (ConstructorPylonController.MaxPathTier - ConstructorPylonController.PathA_ApexRank) + (ConstructorPylonController.MaxPathTier - ConstructorPylonController.PathB_FortressRank) + (ConstructorPylonController.MaxPathTier - ConstructorPylonController.PathC_NexusRank);
             // Clamped to zero in case any rank is above 5, so the excess can never be larger than
             // the pending points.
             maxPossible = Mathf.Max(0, maxPossible);

@@ -1516,9 +1516,9 @@ namespace BiomassConstructor
                            $"Elite: <color=#FF766B>{elitePercent}%</color>   •   " +
                            $"Armor: <color=#F2C94C>{pylonBody.armor:0}</color>";
 
-            string line2 = $"Paths: <color=#FF766B>Apex {PathA_ApexRank}/5</color>  |  " +
-                           $"<color=#5CE1E6>Fortress {PathB_FortressRank}/5</color>  |  " +
-                           $"<color=#7CE882>Nexus {PathC_NexusRank}/5</color>";
+            string line2 = $"Paths: <color=#FF766B>Apex {PathA_ApexRank}/{MaxPathTier}</color>  |  " +
+                           $"<color=#5CE1E6>Fortress {PathB_FortressRank}/{MaxPathTier}</color>  |  " +
+                           $"<color=#7CE882>Nexus {PathC_NexusRank}/{MaxPathTier}</color>";
             if (turretTarget > 0) line2 += $"   •   Guards: <color=#5CE1E6>{ActiveGuardTurrets.Count}/{turretTarget}</color>";
             if (healRadius > 0f)
             {
@@ -1717,7 +1717,7 @@ namespace BiomassConstructor
             {
                 if (s_texInspectSlateBg != null) GUI.DrawTexture(pill, s_texInspectSlateBg);
                 GUIStyle maxedStyle = CreateRor2LabelStyle(11, new Color(0.95f, 0.82f, 0.30f), false);
-                GUI.Label(new Rect(pill.x + 52f, pill.y + 3f, pill.width - 56f, 18f), "<b>MAXED (5/5)</b>", maxedStyle);
+                GUI.Label(new Rect(pill.x + 52f, pill.y + 3f, pill.width - 56f, 18f), $"<b>MAXED ({MaxPathTier}/{MaxPathTier})</b>", maxedStyle);
                 return false;
             }
 
