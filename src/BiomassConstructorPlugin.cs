@@ -181,13 +181,13 @@ namespace BiomassConstructor
             if (ownerBody == null) return 0;
 
             uint ownerSkinIndex = ownerBody.skinIndex;
-            GameObject turretMasterPrefab = BodyCatalog.FindBodyPrefab("EngiTurretBody");
-            if (turretMasterPrefab == null) return 0;
+            GameObject turretBodyPrefab = BodyCatalog.FindBodyPrefab("EngiTurretBody");
+            if (turretBodyPrefab == null) return 0;
 
-            ModelLocator turretModelLocator = turretMasterPrefab.GetComponent<ModelLocator>();
+            ModelLocator turretModelLocator = turretBodyPrefab.GetComponent<ModelLocator>();
             // The skin controller is looked up on the model transform first, then anywhere under
             // the prefab.
-            ModelSkinController turretSkinController = (turretModelLocator != null && turretModelLocator.modelTransform != null) ? turretModelLocator.modelTransform.GetComponent<ModelSkinController>() : turretMasterPrefab.GetComponentInChildren<ModelSkinController>();
+            ModelSkinController turretSkinController = (turretModelLocator != null && turretModelLocator.modelTransform != null) ? turretModelLocator.modelTransform.GetComponent<ModelSkinController>() : turretBodyPrefab.GetComponentInChildren<ModelSkinController>();
 
             if (turretSkinController == null || turretSkinController.skins == null || turretSkinController.skins.Length == 0) return 0;
 
@@ -266,8 +266,8 @@ namespace BiomassConstructor
 
                     if (sourceTex != null)
                     {
-                        float u = (float)x / (float)(size - 1);
-                        float v = (float)y / (float)(size - 1);
+                        float u = (float)x / (size - 1);
+                        float v = (float)y / (size - 1);
 
                         float insetStart = 0.08f;
                         float insetEnd = 0.92f;
