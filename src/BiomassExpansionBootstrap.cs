@@ -83,17 +83,17 @@ namespace BiomassConstructor
             {
                 // ImageConversion lives in its own module assembly in newer Unity builds and in
                 // the core assembly in older ones, so both names are tried before giving up.
-                Type icType = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")
+                Type imageConversionType = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")
                            ?? Type.GetType("UnityEngine.ImageConversion, UnityEngine");
-                if (icType != null)
+                if (imageConversionType != null)
                 {
-                    MethodInfo lim = icType.GetMethod("LoadImage", new Type[] { typeof(Texture2D), typeof(byte[]) });
-                    if (lim != null)
+                    MethodInfo loadImageMethod = imageConversionType.GetMethod("LoadImage", new Type[] { typeof(Texture2D), typeof(byte[]) });
+                    if (loadImageMethod != null)
                     {
                         // LoadImage resizes the texture to the decoded image, so the 256x256 size
                         // given at creation is only a placeholder and the sprite rect below uses
                         // tex.width and tex.height read afterwards.
-                        return (bool)lim.Invoke(null, new object[] { tex, data });
+                        return (bool)loadImageMethod.Invoke(null, new object[] { tex, data });
                     }
                 }
             }
@@ -167,10 +167,10 @@ namespace BiomassConstructor
             if (!IsAvailable || icon == null) return;
             try
             {
-                Type mmType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
-                if (mmType == null) return;
-                MethodInfo mi = mmType.GetMethod("SetModIcon", BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(Sprite) }, null);
-                mi?.Invoke(null, new object[] { icon });
+                Type settingsManagerType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
+                if (settingsManagerType == null) return;
+                MethodInfo setModIconMethod = settingsManagerType.GetMethod("SetModIcon", BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(Sprite) }, null);
+                setModIconMethod?.Invoke(null, new object[] { icon });
             }
             catch
             {
@@ -183,8 +183,8 @@ namespace BiomassConstructor
             if (!IsAvailable) return;
             try
             {
-                Type mmType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
-                if (mmType == null) return;
+                Type settingsManagerType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
+                if (settingsManagerType == null) return;
 
                 if (icon != null)
                 {
@@ -192,8 +192,8 @@ namespace BiomassConstructor
                 }
                 if (!string.IsNullOrEmpty(description))
                 {
-                    MethodInfo dMethod = mmType.GetMethod("SetModDescription", BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(string) }, null);
-                    dMethod?.Invoke(null, new object[] { description });
+                    MethodInfo setModDescriptionMethod = settingsManagerType.GetMethod("SetModDescription", BindingFlags.Public | BindingFlags.Static, null, new Type[] { typeof(string) }, null);
+                    setModDescriptionMethod?.Invoke(null, new object[] { description });
                 }
             }
             catch
@@ -207,18 +207,18 @@ namespace BiomassConstructor
             if (!IsAvailable || config == null) return;
             try
             {
-                Type mmType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
-                Type cxType = Type.GetType("RiskOfOptions.Options.CheckBoxOption, RiskOfOptions");
+                Type settingsManagerType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
+                Type checkBoxType = Type.GetType("RiskOfOptions.Options.CheckBoxOption, RiskOfOptions");
                 Type baseOptionType = Type.GetType("RiskOfOptions.Options.BaseOption, RiskOfOptions");
                 // Any missing type makes the whole call a no-op rather than registering a partial
                 // option.
-                if (mmType == null || cxType == null || baseOptionType == null) return;
+                if (settingsManagerType == null || checkBoxType == null || baseOptionType == null) return;
 
-                object cx = Activator.CreateInstance(cxType, new object[] { config });
+                object checkBox = Activator.CreateInstance(checkBoxType, new object[] { config });
                 // AddOption is looked up by its BaseOption parameter type so the overload that
                 // takes a built option is the one chosen.
-                MethodInfo addMethod = mmType.GetMethod("AddOption", BindingFlags.Public | BindingFlags.Static, null, new Type[] { baseOptionType }, null);
-                addMethod?.Invoke(null, new object[] { cx });
+                MethodInfo addMethod = settingsManagerType.GetMethod("AddOption", BindingFlags.Public | BindingFlags.Static, null, new Type[] { baseOptionType }, null);
+                addMethod?.Invoke(null, new object[] { checkBox });
             }
             catch
             {
@@ -231,23 +231,23 @@ namespace BiomassConstructor
             if (!IsAvailable || config == null) return;
             try
             {
-                Type mmType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
-                Type slType = Type.GetType("RiskOfOptions.Options.StepSliderOption, RiskOfOptions");
-                Type cfgType = Type.GetType("RiskOfOptions.OptionConfigs.StepSliderConfig, RiskOfOptions");
+                Type settingsManagerType = Type.GetType("RiskOfOptions.ModSettingsManager, RiskOfOptions");
+                Type sliderType = Type.GetType("RiskOfOptions.Options.StepSliderOption, RiskOfOptions");
+                Type sliderConfigType = Type.GetType("RiskOfOptions.OptionConfigs.StepSliderConfig, RiskOfOptions");
                 Type baseOptionType = Type.GetType("RiskOfOptions.Options.BaseOption, RiskOfOptions");
-                if (mmType == null || slType == null || cfgType == null || baseOptionType == null) return;
+                if (settingsManagerType == null || sliderType == null || sliderConfigType == null || baseOptionType == null) return;
 
-                object cfg = Activator.CreateInstance(cfgType);
+                object sliderConfig = Activator.CreateInstance(sliderConfigType);
                 // These fields and properties may be missing or differently named in the menu
                 // library; the null-conditional calls skip any that are absent and leave the
                 // config default in place, so the slider can still be built.
-                cfgType.GetProperty("min")?.SetValue(cfg, min);
-                cfgType.GetProperty("max")?.SetValue(cfg, max);
-                cfgType.GetProperty("increment")?.SetValue(cfg, step);
+                sliderConfigType.GetProperty("min")?.SetValue(sliderConfig, min);
+                sliderConfigType.GetProperty("max")?.SetValue(sliderConfig, max);
+                sliderConfigType.GetProperty("increment")?.SetValue(sliderConfig, step);
 
-                object sl = Activator.CreateInstance(slType, new object[] { config, cfg });
-                MethodInfo addMethod = mmType.GetMethod("AddOption", BindingFlags.Public | BindingFlags.Static, null, new Type[] { baseOptionType }, null);
-                addMethod?.Invoke(null, new object[] { sl });
+                object slider = Activator.CreateInstance(sliderType, new object[] { config, sliderConfig });
+                MethodInfo addMethod = settingsManagerType.GetMethod("AddOption", BindingFlags.Public | BindingFlags.Static, null, new Type[] { baseOptionType }, null);
+                addMethod?.Invoke(null, new object[] { slider });
             }
             catch
             {
