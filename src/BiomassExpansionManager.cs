@@ -102,10 +102,10 @@ namespace BiomassConstructor
         {
             if (self != null)
             {
-                var dc = self.GetComponent<BiomassDataCenterController>();
-                if (dc != null)
+                var dataCenter = self.GetComponent<BiomassDataCenterController>();
+                if (dataCenter != null)
                 {
-                    dc.ActivateDataCenter();
+                    dataCenter.ActivateDataCenter();
                     return;
                 }
                 var tower = self.GetComponent<BiomassSignalTowerController>();
@@ -588,15 +588,15 @@ namespace BiomassConstructor
 
                 if ((isCloneUnit || isRogue) && self.GetComponent<BiomassMaterializationController>() == null)
                 {
-                    var mat = self.gameObject.AddComponent<BiomassMaterializationController>();
-                    mat.isRogue = isRogue;
+                    var materialization = self.gameObject.AddComponent<BiomassMaterializationController>();
+                    materialization.isRogue = isRogue;
 
                     float cloneInterval = ConstructorPylonController.GetCloneInterval();
                     float maxBaseDuration = BiomassExpansionBootstrap.CfgBaseScanDuration != null ? BiomassExpansionBootstrap.CfgBaseScanDuration.Value : 2.0f;
                     // Scan duration is half the clone interval, clamped to between 1.2 and the
                     // configured base plus 0.5. With base 2, an interval of 6 gives 2.5, an
                     // interval of 4 gives 2, and an interval of 1 gives 1.2.
-                    mat.scanDuration = Mathf.Clamp(cloneInterval * 0.5f, 1.2f, maxBaseDuration + 0.5f);
+                    materialization.scanDuration = Mathf.Clamp(cloneInterval * 0.5f, 1.2f, maxBaseDuration + 0.5f);
                 }
             }
 
@@ -807,7 +807,7 @@ namespace BiomassConstructor
                 {
                     // Ring slots are spaced evenly. With desiredCount 3, slot 1 sits at 120
                     // degrees and slot 2 at 240.
-                    float angle = ((float)i / (float)desiredCount) * Mathf.PI * 2.0f;
+                    float angle = ((float)i / desiredCount) * Mathf.PI * 2.0f;
                     Vector3 offset = new Vector3(Mathf.Cos(angle) * 32.0f, 0f, Mathf.Sin(angle) * 32.0f);
                     positions.Add(BiomassConstructorPlugin.SnapPositionToGround(playerPos + offset, 0.05f));
                 }
@@ -881,7 +881,7 @@ namespace BiomassConstructor
 
                     if (BiomassExpansionBootstrap.CfgEnableTelemetryBroadcasts != null && BiomassExpansionBootstrap.CfgEnableTelemetryBroadcasts.Value)
                     {
-                        Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = $"<color=#7CE882>[Biomass Quota Complete]</color> Regional fauna genetics sequenced! <color=#F2C94C>+1 Evolution Point, +30 Biomass & +15% Singularity!</color>" });
+                        Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "<color=#7CE882>[Biomass Quota Complete]</color> Regional fauna genetics sequenced! <color=#F2C94C>+1 Evolution Point, +30 Biomass & +15% Singularity!</color>" });
                     }
                 }
             }
@@ -909,8 +909,8 @@ namespace BiomassConstructor
 
             if (playerBody == null) yield break;
 
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = $"<color=#FF4D4D><b>[CRITICAL ALERT: SINGULARITY BREACH]</b></color> BiomassConstructor has achieved super-intelligence and severed neural link!" });
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = $"<color=#F2C94C>[Objective]</color> Destroy the 3 <color=#5CE1E6>Security Data Nodes</color> across the map to drop the Omega Constructor's armor!" });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "<color=#FF4D4D><b>[CRITICAL ALERT: SINGULARITY BREACH]</b></color> BiomassConstructor has achieved super-intelligence and severed neural link!" });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "<color=#F2C94C>[Objective]</color> Destroy the 3 <color=#5CE1E6>Security Data Nodes</color> across the map to drop the Omega Constructor's armor!" });
 
             // Four points: the boss takes the first and nodes take the rest, numbered from 1.
             // Without any points, the boss spawns 18 units in front of the player.
@@ -1061,7 +1061,7 @@ namespace BiomassConstructor
                 }
             }
 
-            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = $"<color=#7CE882><b>[SINGULARITY SUBJUGATED]</b></color> Omega BiomassConstructor has been bent to your will! <color=#F2C94C>Ascended Constructor Pylon unlocked! Clones gain permanent Void Infestor immunity.</color>" });
+            Chat.SendBroadcastChat(new Chat.SimpleChatMessage { baseToken = "<color=#7CE882><b>[SINGULARITY SUBJUGATED]</b></color> Omega BiomassConstructor has been bent to your will! <color=#F2C94C>Ascended Constructor Pylon unlocked! Clones gain permanent Void Infestor immunity.</color>" });
         }
     }
 }

@@ -1532,7 +1532,7 @@ namespace BiomassConstructor
             }
             if (PathB_FortressRank >= 5)
             {
-                line2 += $"   •   <color=#5CE1E6>Microbots: Active</color>";
+                line2 += "   •   <color=#5CE1E6>Microbots: Active</color>";
             }
             if (PathA_ApexRank >= 5)
             {

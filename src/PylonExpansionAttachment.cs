@@ -531,7 +531,7 @@ namespace BiomassConstructor
             // Bottom Line: Singularity Progress / Overclock Hook
             if (BiomassExpansionManager.SingularityProgress >= 100f && !BiomassExpansionManager.SingularityOverclockArmed)
             {
-                GUI.Label(new Rect(x, y, 540f, 24f), $"<b><color=#FF4D4D>[V] OVERCLOCK AI SINGULARITY (100% - Triggers Boss Next Stage)</color></b>", textStyle);
+                GUI.Label(new Rect(x, y, 540f, 24f), "<b><color=#FF4D4D>[V] OVERCLOCK AI SINGULARITY (100% - Triggers Boss Next Stage)</color></b>", textStyle);
             }
             else
             {
