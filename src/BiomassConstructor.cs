@@ -234,7 +234,7 @@ namespace BiomassConstructor
             currentComboStep = 0;
         }
 
-        private CharacterBody GetLocalPlayerInRadius(float radius, out float dist)
+        private CharacterBody GetFirstPlayerInRadius(float radius, out float dist)
         {
             dist = float.MaxValue;
             foreach (var pc in PlayerCharacterMasterController.instances)
@@ -271,7 +271,7 @@ namespace BiomassConstructor
             }
 
             float distToPlayer;
-            CharacterBody body = GetLocalPlayerInRadius(7.0f, out distToPlayer);
+            CharacterBody body = GetFirstPlayerInRadius(7.0f, out distToPlayer);
 
             if (body == null)
             {
@@ -417,7 +417,7 @@ namespace BiomassConstructor
 
             // The prompt disappears, and keys are ignored, once no living player is within 7
             // units. Update closes the mini-game in that case.
-            if (GetLocalPlayerInRadius(7.0f, out _) == null) return;
+            if (GetFirstPlayerInRadius(7.0f, out _) == null) return;
 
             GUIStyle huge = new GUIStyle(GUI.skin.label) { fontSize = 15, richText = true };
             huge.normal.textColor = Color.white;

@@ -39,7 +39,7 @@ namespace BiomassConstructor
             // Order matters: the architecture sets monolithRenderer, which the highlight setup in
             // SetupRaycastAndInteraction uses.
             BuildCombinedSolidArchitecture();
-            BuildOverhauledHologramCore();
+            BuildHologramCore();
             SetupRaycastAndInteraction();
         }
 
@@ -181,9 +181,9 @@ namespace BiomassConstructor
             }
         }
 
-        private void BuildOverhauledHologramCore()
+        private void BuildHologramCore()
         {
-            Material overhaulHoloMat = BiomassConstructorPlugin.HologramBlueprintMaterial;
+            Material holoMat = BiomassConstructorPlugin.HologramBlueprintMaterial;
 
             // Layer 1: Outer rim disc
             GameObject ring1 = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -194,7 +194,7 @@ namespace BiomassConstructor
             // Colliders are removed from the decorative pieces so they don't block movement or
             // intercept interaction raycasts meant for the BoxCollider.
             if (c1 != null) UnityEngine.Object.Destroy(c1);
-            ApplyMaterial(ring1, overhaulHoloMat, new Color(0.2f, 0.95f, 0.8f)); // Cyan-Green
+            ApplyMaterial(ring1, holoMat, new Color(0.2f, 0.95f, 0.8f)); // Cyan-Green
             this.gyroRingOuter = ring1.transform;
 
             // Layer 2: Middle rotated rim disc
@@ -204,7 +204,7 @@ namespace BiomassConstructor
             ring2.transform.localScale = new Vector3(2.1f, 0.04f, 2.1f);
             Collider c2 = ring2.GetComponent<Collider>();
             if (c2 != null) UnityEngine.Object.Destroy(c2);
-            ApplyMaterial(ring2, overhaulHoloMat, new Color(0.3f, 1f, 0.5f)); // Green
+            ApplyMaterial(ring2, holoMat, new Color(0.3f, 1f, 0.5f)); // Green
             this.gyroRingMiddle = ring2.transform;
 
             // Layer 3: Inner bounding disc
@@ -214,7 +214,7 @@ namespace BiomassConstructor
             ring3.transform.localScale = new Vector3(1.4f, 0.04f, 1.4f);
             Collider c3 = ring3.GetComponent<Collider>();
             if (c3 != null) UnityEngine.Object.Destroy(c3);
-            ApplyMaterial(ring3, overhaulHoloMat, new Color(0.2f, 0.85f, 1f)); // Blue-Cyan
+            ApplyMaterial(ring3, holoMat, new Color(0.2f, 0.85f, 1f)); // Blue-Cyan
             this.gyroRingInner = ring3.transform;
 
             // Pulsing Core Server Crystal
@@ -224,7 +224,7 @@ namespace BiomassConstructor
             coreOrb.transform.localScale = new Vector3(0.85f, 1.25f, 0.85f);
             Collider c4 = coreOrb.GetComponent<Collider>();
             if (c4 != null) UnityEngine.Object.Destroy(c4);
-            ApplyMaterial(coreOrb, overhaulHoloMat, new Color(0.35f, 1f, 0.75f));
+            ApplyMaterial(coreOrb, holoMat, new Color(0.35f, 1f, 0.75f));
             this.coreFloatingCrystal = coreOrb.transform;
 
             // Spawn floating 3D checkmark badge (hidden by default)
@@ -380,7 +380,7 @@ namespace BiomassConstructor
             return badge;
         }
 
-        private CharacterBody GetLocalPlayerInRadius(float radius, out float dist)
+        private CharacterBody GetFirstPlayerInRadius(float radius, out float dist)
         {
             dist = float.MaxValue;
             foreach (var instance in PlayerCharacterMasterController.instances)
@@ -442,13 +442,13 @@ namespace BiomassConstructor
                 coreFloatingCrystal.Rotate(Vector3.up, 45f * speedMult * Time.deltaTime);
                 // The 8.6 base matches the spawn height of the crystal and rings. The crystal bobs
                 // ±0.18 units, and its spin speed is tripled while activated, as with the rings.
-                float hoverMath = 8.6f + Mathf.Sin(Time.time * 2.2f) * 0.18f;
-                coreFloatingCrystal.localPosition = new Vector3(0f, hoverMath, 0f);
+                float hoverY = 8.6f + Mathf.Sin(Time.time * 2.2f) * 0.18f;
+                coreFloatingCrystal.localPosition = new Vector3(0f, hoverY, 0f);
             }
 
             // Returns the first living player found within the zone, not the closest. The interact
             // check below tests every living player, not only this one.
-            CharacterBody master = GetLocalPlayerInRadius(HoldoutRadius, out _);
+            CharacterBody playerInZone = GetFirstPlayerInRadius(HoldoutRadius, out _);
 
             if (!isActivated)
             {
@@ -465,7 +465,7 @@ namespace BiomassConstructor
             }
             else
             {
-                if (master != null)
+                if (playerInZone != null)
                 {
                     // Charge rises only while some living player is inside HoldoutRadius, at 5.5
                     // per second, so a full 0 to 100 charge takes about 18.2 seconds of occupied
@@ -615,8 +615,8 @@ namespace BiomassConstructor
 
             // The panel shows only while some living player is inside the zone. On a client this
             // still checks every player, not only the local one.
-            CharacterBody master = GetLocalPlayerInRadius(HoldoutRadius, out float distance);
-            if (master == null) return;
+            CharacterBody playerInZone = GetFirstPlayerInRadius(HoldoutRadius, out _);
+            if (playerInZone == null) return;
 
             // A new GUIStyle is built on every OnGUI call so rich-text color tags render in the
             // label.
