@@ -270,8 +270,7 @@ namespace BiomassConstructor
                 return; 
             }
 
-            float distToPlayer;
-            CharacterBody body = GetFirstPlayerInRadius(7.0f, out distToPlayer);
+            CharacterBody body = GetFirstPlayerInRadius(7.0f, out float distToPlayer);
 
             if (body == null)
             {
@@ -419,8 +418,8 @@ namespace BiomassConstructor
             // units. Update closes the mini-game in that case.
             if (GetFirstPlayerInRadius(7.0f, out _) == null) return;
 
-            GUIStyle huge = new GUIStyle(GUI.skin.label) { fontSize = 15, richText = true };
-            huge.normal.textColor = Color.white;
+            GUIStyle promptStyle = new GUIStyle(GUI.skin.label) { fontSize = 15, richText = true };
+            promptStyle.normal.textColor = Color.white;
 
             // Input is handled before the prompt is drawn, so a key pressed this event is already
             // shown as done.
@@ -445,8 +444,8 @@ namespace BiomassConstructor
 
             // Rounds are shown 1-based as the one in progress, for example "2/3" after one
             // finished round.
-            GUI.Label(new Rect(bgRect.x + 22, bgRect.y + 12, bgRect.width - 40, 26), $"<b><color=#F2C94C>SIGNAL TOWER #{towerIndex}</color> — Sequence: <color=#7CE882>{completedRounds + 1}/{RequiredRounds}</color></b>", huge);
-            GUI.Label(new Rect(bgRect.x + 22, bgRect.y + 44, bgRect.width - 40, 26), $"<b>Meditate Input:</b>   {comboDisplay}", huge);
+            GUI.Label(new Rect(bgRect.x + 22, bgRect.y + 12, bgRect.width - 40, 26), $"<b><color=#F2C94C>SIGNAL TOWER #{towerIndex}</color> — Sequence: <color=#7CE882>{completedRounds + 1}/{RequiredRounds}</color></b>", promptStyle);
+            GUI.Label(new Rect(bgRect.x + 22, bgRect.y + 44, bgRect.width - 40, 26), $"<b>Meditate Input:</b>   {comboDisplay}", promptStyle);
         }
     }
 
@@ -512,24 +511,24 @@ namespace BiomassConstructor
             // clone spawns at the boss position.
             Vector2 offsetCircle = UnityEngine.Random.insideUnitCircle.normalized * 5f;
             Vector3 spawnPos = BiomassConstructorPlugin.SnapPositionToGround(base.transform.position + new Vector3(offsetCircle.x, 0f, offsetCircle.y), 1.2f);
-            GameObject obj = UnityEngine.Object.Instantiate(masterPrefab, spawnPos, Quaternion.identity);
-            CharacterMaster cm = obj.GetComponent<CharacterMaster>();
-            if (cm != null)
+            GameObject cloneObj = UnityEngine.Object.Instantiate(masterPrefab, spawnPos, Quaternion.identity);
+            CharacterMaster cloneMaster = cloneObj.GetComponent<CharacterMaster>();
+            if (cloneMaster != null)
             {
-                cm.teamIndex = TeamIndex.Monster;
+                cloneMaster.teamIndex = TeamIndex.Monster;
                 // Team is set before Spawn, and items are copied only after it. The body is
                 // created last, so it starts with the copied and filtered inventory.
-                NetworkServer.Spawn(obj);
-                if (bossMaster?.inventory != null && cm.inventory != null)
+                NetworkServer.Spawn(cloneObj);
+                if (bossMaster?.inventory != null && cloneMaster.inventory != null)
                 {
-                    cm.inventory.CopyItemsFrom(bossMaster.inventory);
-                    ConstructorPylonController.StripForbiddenItemsFromInventory(cm.inventory);
+                    cloneMaster.inventory.CopyItemsFrom(bossMaster.inventory);
+                    ConstructorPylonController.StripForbiddenItemsFromInventory(cloneMaster.inventory);
                 }
-                cm.SpawnBodyHere();
-                CharacterBody newCBody = cm.GetBody();
-                if (newCBody != null) { Light l = newCBody.gameObject.AddComponent<Light>(); l.type = LightType.Point; l.color = new Color(1f, 0.15f, 0.15f); l.range = 8f; l.intensity = 4f; }
-                rogueMinions.Add(cm);
-                BiomassExpansionManager.ActiveRogueMinions.Add(cm);
+                cloneMaster.SpawnBodyHere();
+                CharacterBody cloneBody = cloneMaster.GetBody();
+                if (cloneBody != null) { Light glowLight = cloneBody.gameObject.AddComponent<Light>(); glowLight.type = LightType.Point; glowLight.color = new Color(1f, 0.15f, 0.15f); glowLight.range = 8f; glowLight.intensity = 4f; }
+                rogueMinions.Add(cloneMaster);
+                BiomassExpansionManager.ActiveRogueMinions.Add(cloneMaster);
             }
         }
     }
