@@ -21,7 +21,7 @@ namespace BiomassConstructor
         private bool isCompleted = false;
         private CharacterBody body;
         private CharacterMotor motor;
-        private RigidbodyMotor rbm;
+        private RigidbodyMotor rigidbodyMotor;
         private Rigidbody rigidBody;
         private BaseAI[] aiControllers;
 
@@ -50,17 +50,16 @@ namespace BiomassConstructor
         {
             body = GetComponent<CharacterBody>();
             motor = GetComponent<CharacterMotor>();
-            rbm = GetComponent<RigidbodyMotor>();
+            rigidbodyMotor = GetComponent<RigidbodyMotor>();
             rigidBody = GetComponent<Rigidbody>();
 
             // Smart flying determination: default assumes ground-bound unless mobility flags are set
             string bodyName = body != null ? body.name : "";
-            bool flyingFlag = false;
             // A body without a CharacterMotor has no ground motor to drop it, so it is treated as
             // flying. The name checks below catch bodies that have a motor but still hover.
             if (motor == null || (body != null && body.isFlying))
             {
-                flyingFlag = true;
+                isFlying = true;
             }
             else if (bodyName.IndexOf("Wisp", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      bodyName.IndexOf("Vermin", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -71,13 +70,12 @@ namespace BiomassConstructor
                      bodyName.IndexOf("Vulture", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      bodyName.IndexOf("Probe", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                flyingFlag = true;
+                isFlying = true;
             }
             else if (bodyName.IndexOf("Flyer", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                flyingFlag = true;
+                isFlying = true;
             }
-            isFlying = flyingFlag;
 
             CalculateModelBounds();
 
@@ -87,9 +85,9 @@ namespace BiomassConstructor
                 motor.velocity = Vector3.zero;
                 motor.enabled = false;
             }
-            if (rbm != null)
+            if (rigidbodyMotor != null)
             {
-                rbm.enabled = false;
+                rigidbodyMotor.enabled = false;
             }
             if (rigidBody != null)
             {
@@ -173,9 +171,7 @@ namespace BiomassConstructor
             Vector3 spawnCenter = transform.position;
             Vector3 forward = transform.forward;
 
-            var activePylonMaster = PlaceConstructorPylonState.ActivePylonMaster;
-
-            CharacterBody pylonBody = activePylonMaster?.GetBody();
+            CharacterBody pylonBody = PlaceConstructorPylonState.ActivePylonMaster?.GetBody();
             // Rogue creatures ignore the pylon and appear in front of their own position and
             // facing.
             if (pylonBody != null && !isRogue)
@@ -245,7 +241,7 @@ namespace BiomassConstructor
 
             // Use centralized material getters from BiomassDataCenterController
             Material solidHoloMat = BiomassDataCenterController.GetSolidHoloGreenMaterial();
-            Color chillColor = isRogue ? new Color(1.0f, 0.15f, 0.15f) : new Color(0.25f, 1.0f, 0.45f);
+            Color chamberColor = isRogue ? new Color(1.0f, 0.15f, 0.15f) : new Color(0.25f, 1.0f, 0.45f);
             if (isRogue)
             {
                 // Copies the material before tinting it red, because it is assigned as
@@ -253,8 +249,8 @@ namespace BiomassConstructor
                 // too.
                 solidHoloMat = new Material(solidHoloMat);
                 rogueChamberMaterial = solidHoloMat;
-                solidHoloMat.color = chillColor;
-                if (solidHoloMat.HasProperty("_Color")) solidHoloMat.SetColor("_Color", chillColor);
+                solidHoloMat.color = chamberColor;
+                if (solidHoloMat.HasProperty("_Color")) solidHoloMat.SetColor("_Color", chamberColor);
                 if (solidHoloMat.HasProperty("_EmColor")) solidHoloMat.SetColor("_EmColor", new Color(1.8f, 0.15f, 0.15f, 1f));
                 if (solidHoloMat.HasProperty("_EmissionColor")) solidHoloMat.SetColor("_EmissionColor", new Color(1.8f, 0.15f, 0.15f, 1f));
             }
@@ -319,7 +315,7 @@ namespace BiomassConstructor
             // Scanner Point Light illuminating ground based on faction theme
             scanLight = scannerRing.AddComponent<Light>();
             scanLight.type = LightType.Point;
-            scanLight.color = chillColor;
+            scanLight.color = chamberColor;
             scanLight.range = gridWidth * 2.2f;
             scanLight.intensity = 5f;
         }
@@ -399,7 +395,7 @@ namespace BiomassConstructor
                 if (motor != null) motor.enabled = true;
                 // Only flyers re-enable the RigidbodyMotor. For walkers it stays disabled from
                 // Awake.
-                if (rbm != null) rbm.enabled = true;
+                if (rigidbodyMotor != null) rigidbodyMotor.enabled = true;
                 Util.PlaySound("Play_UI_obj_casinoChest_open", base.gameObject);
             }
             else
