@@ -274,12 +274,12 @@ namespace BiomassConstructor
             {
                 s_solidHoloGreenMat = new Material(stdShader);
                 s_solidHoloGreenMat.name = "matHoloCheckmarkSolidGreenFinal";
-                Color holoCyan = new Color(0.2f, 0.95f, 0.45f, 1.0f);
-                s_solidHoloGreenMat.color = holoCyan;
+                Color holoGreen = new Color(0.2f, 0.95f, 0.45f, 1.0f);
+                s_solidHoloGreenMat.color = holoGreen;
                 // The color is set through both the color property and the _Color property, and
                 // emission through both _EmColor and _EmissionColor. HasProperty guards keep this
                 // valid whichever shader was found.
-                if (s_solidHoloGreenMat.HasProperty("_Color")) s_solidHoloGreenMat.SetColor("_Color", holoCyan);
+                if (s_solidHoloGreenMat.HasProperty("_Color")) s_solidHoloGreenMat.SetColor("_Color", holoGreen);
                 if (s_solidHoloGreenMat.HasProperty("_EmColor")) s_solidHoloGreenMat.SetColor("_EmColor", new Color(0.15f, 0.75f, 0.35f, 1.0f));
                 if (s_solidHoloGreenMat.HasProperty("_EmissionColor")) s_solidHoloGreenMat.SetColor("_EmissionColor", new Color(0.15f, 0.75f, 0.35f, 1.0f));
                 s_solidHoloGreenMat.EnableKeyword("_EMISSION");
